@@ -1714,7 +1714,7 @@ namespace PeakChallengeMod.Managers
                         }
 
                         // The backfire amount equals the amount healed.
-                        CursedItemAndEffectHelper.ApplyStatusEffect(localChar, powerEffectId, healedAmount, isMasochisteBackfire: true);
+                        CursedItemAndEffectHelper.ApplyStatusEffect(localChar, powerEffectId, healedAmount, exactAmount: true);
                     }
                 }
             }

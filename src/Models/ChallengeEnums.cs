@@ -1,0 +1,16 @@
+namespace PeakChallengeMod.Models;
+
+public enum ChallengeCategory
+{
+    Main,
+    General,
+    Food,
+    RP
+}
+
+public enum ChallengeDurationMode
+{
+    Permanent,
+    Temporary,
+    Either
+}

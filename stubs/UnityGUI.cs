@@ -1,0 +1,275 @@
+// Stand-in for Unity's IMGUI (GUI, GUILayout, GUIStyle, GUISkin, GUIContent, Texture2D, Screen, Cursor); it records what is drawn instead of rendering it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace UnityEngine
+{
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextClipping { Overflow, Clip }
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum CursorLockMode { None, Locked, Confined }
+
+    // Stand-in only: each frame's drawn windows, labels and numbered controls; the host clicks and types through it.
+    public static class GUIRecorder
+    {
+        class Act { public bool click; public string text; }
+        static List<string> lines = new List<string>(), lastLines = new List<string>();
+        static List<string> texts = new List<string>(), lastTexts = new List<string>();
+        static Dictionary<int, Act> pending = new Dictionary<int, Act>(), current = new Dictionary<int, Act>();
+        static readonly Regex Tags = new Regex(@"</?(b|i|color|size|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
+
+        public static string Screen() => string.Join("\n", lastLines);
+        public static void Click(int n) => pending[n] = new Act { click = true };
+        public static bool Click(string text)
+        {
+            int i = lastTexts.FindIndex(t => t.Contains(text));
+            if (i < 0) i = lastTexts.FindIndex(t => t.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+            if (i < 0) return false;
+            Click(i + 1);
+            return true;
+        }
+        public static void Type(int n, string text) => pending[n] = new Act { text = text ?? "" };
+
+        // Returns whether the host gave input: then, as in Unity, an input pass runs before the repaint pass.
+        internal static bool BeginFrame()
+        {
+            current = pending; pending = new Dictionary<int, Act>();
+            lines = new List<string>(); texts = new List<string>();
+            return current.Count > 0;
+        }
+        internal static void Repaint() { current.Clear(); lines = new List<string>(); texts = new List<string>(); }
+        internal static void EndFrame() { lastLines = lines; lastTexts = texts; }
+        internal static string Plain(string s) => Tags.Replace(s ?? "", "").Replace("\r", "").Replace("\n", " / ").Trim();
+        internal static void Line(string s) { if (Frames.InFrame && !string.IsNullOrEmpty(s)) lines.Add(s); }
+        internal static void Label(string text) => Line(Plain(text));
+
+        // Records an interactive control; returns the host's action for it this frame, if any.
+        static Act Control(string text)
+        {
+            if (!Frames.InFrame) return null;
+            texts.Add(Plain(text));
+            if (!GUI.enabled || !current.TryGetValue(texts.Count, out var a)) return null;
+            current.Remove(texts.Count); GUI.changed = true;
+            return a;
+        }
+        static void Add(string line) => lines.Add($"#{texts.Count} {line}" + (GUI.enabled ? "" : " (disabled)"));
+        internal static bool Button(string text)
+        {
+            bool r = Control(text)?.click == true;
+            if (Frames.InFrame) Add($"[{Plain(text)}]");
+            return r;
+        }
+        internal static bool Toggle(bool value, string text)
+        {
+            if (Control(text)?.click == true) value = !value;
+            if (Frames.InFrame) Add($"[{(value ? "x" : " ")}] {Plain(text)}");
+            return value;
+        }
+        internal static string TextField(string value)
+        {
+            var a = Control("");
+            if (a?.text != null) value = a.text;
+            if (Frames.InFrame) Add($"text: \"{value}\"");
+            return value;
+        }
+        internal static float Slider(float value, float min, float max)
+        {
+            var a = Control("");
+            if (a?.text != null && float.TryParse(a.text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v))
+                value = Mathf.Clamp(v, min, max);
+            if (Frames.InFrame) Add($"slider: {value:0.##} ({min:0.##}-{max:0.##})");
+            return value;
+        }
+    }
+
+    public class Texture : Object { public int width, height; }
+    public class Texture2D : Texture
+    {
+        Color[] pixels;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
+        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void Apply() { }
+        static Texture2D white;
+        public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4); white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); } return white; } }
+    }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public class Font : Object { }
+
+    public class GUIContent
+    {
+        public string text, tooltip;
+        public Texture image;
+        public GUIContent() { }
+        public GUIContent(string text) { this.text = text; }
+        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
+        public GUIContent(Texture image) { this.image = image; }
+        public static GUIContent none => new GUIContent("");
+    }
+
+    public class GUIStyleState { public Color textColor = Color.white; public Texture2D background; }
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+
+    public class GUIStyle
+    {
+        public string name = "";
+        public int fontSize;
+        public FontStyle fontStyle;
+        public TextAnchor alignment;
+        public TextClipping clipping;
+        public bool wordWrap, richText = true, stretchWidth = true, stretchHeight;
+        public float fixedWidth, fixedHeight;
+        public Vector2 contentOffset;
+        public Font font;
+        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState(),
+            onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
+        public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null) return;
+            name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; clipping = other.clipping;
+            wordWrap = other.wordWrap; richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; contentOffset = other.contentOffset; font = other.font;
+            GUIStyleState S(GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
+            normal = S(other.normal); hover = S(other.hover); active = S(other.active); focused = S(other.focused);
+            onNormal = S(other.onNormal); onHover = S(other.onHover); onActive = S(other.onActive); onFocused = S(other.onFocused);
+            RectOffset R(RectOffset r) => new RectOffset(r.left, r.right, r.top, r.bottom);
+            padding = R(other.padding); margin = R(other.margin); border = R(other.border); overflow = R(other.overflow);
+        }
+        public static implicit operator GUIStyle(string styleName) => GUI.skin.Find(styleName);
+        public static GUIStyle none => new GUIStyle();
+
+        float LineHeight => (fontSize > 0 ? fontSize : 13) * 1.25f;
+        float CharWidth => (fontSize > 0 ? fontSize : 13) * 0.55f;
+        public float CalcHeight(GUIContent content, float width)
+        {
+            if (fixedHeight > 0) return fixedHeight;
+            float perLine = Math.Max(1f, (width - padding.horizontal) / CharWidth);
+            int count = 0;
+            foreach (var l in (richText ? GUIRecorder.Plain(content?.text).Replace(" / ", "\n") : content?.text ?? "").Split('\n'))
+                count += wordWrap ? Math.Max(1, (int)Math.Ceiling(l.Length / perLine)) : 1;
+            return count * LineHeight + padding.vertical;
+        }
+        public Vector2 CalcSize(GUIContent content)
+        {
+            var lines = (content?.text ?? "").Split('\n');
+            return new Vector2(lines.Max(l => GUIRecorder.Plain(l).Length) * CharWidth + padding.horizontal, lines.Length * LineHeight + padding.vertical);
+        }
+    }
+
+    public class GUISkin : Object
+    {
+        public Font font;
+        public GUIStyle label = new GUIStyle { name = "label", wordWrap = true }, button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter },
+            box = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter }, window = new GUIStyle { name = "window" },
+            textField = new GUIStyle { name = "textfield" }, textArea = new GUIStyle { name = "textarea", wordWrap = true },
+            toggle = new GUIStyle { name = "toggle" }, horizontalSlider = new GUIStyle { name = "horizontalslider" },
+            horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" }, scrollView = new GUIStyle { name = "scrollview" },
+            verticalScrollbar = new GUIStyle { name = "verticalscrollbar" };
+        public GUIStyle Find(string styleName) =>
+            new[] { label, button, box, window, textField, textArea, toggle, horizontalSlider, horizontalSliderThumb, scrollView, verticalScrollbar }
+                .FirstOrDefault(s => string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) ?? new GUIStyle { name = styleName };
+    }
+
+    public class GUILayoutOption { internal GUILayoutOption() { } }
+
+    public static class GUI
+    {
+        public delegate void WindowFunction(int id);
+        public static GUISkin skin = new GUISkin();
+        public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
+        public static Matrix4x4 matrix = Matrix4x4.identity;
+        public static bool enabled = true, changed;
+        public static int depth;
+
+        public static Rect Window(int id, Rect rect, WindowFunction func, string title) { GUIRecorder.Line("== " + GUIRecorder.Plain(title) + " =="); func(id); return rect; }
+        public static Rect Window(int id, Rect rect, WindowFunction func, string title, GUIStyle style) => Window(id, rect, func, title);
+        public static Rect Window(int id, Rect rect, WindowFunction func, GUIContent title) => Window(id, rect, func, title?.text);
+        public static void DragWindow() { }
+        public static void DragWindow(Rect r) { }
+        public static void Label(Rect r, string text) => GUIRecorder.Label(text);
+        public static void Label(Rect r, string text, GUIStyle style) => GUIRecorder.Label(text);
+        public static void Label(Rect r, GUIContent content) => GUIRecorder.Label(content?.text);
+        public static void Label(Rect r, GUIContent content, GUIStyle style) => GUIRecorder.Label(content?.text);
+        public static void Box(Rect r, string text) => GUIRecorder.Label(text);
+        public static void Box(Rect r, string text, GUIStyle style) => GUIRecorder.Label(text);
+        public static bool Button(Rect r, string text) => GUIRecorder.Button(text);
+        public static bool Button(Rect r, string text, GUIStyle style) => GUIRecorder.Button(text);
+        public static bool Toggle(Rect r, bool value, string text) => GUIRecorder.Toggle(value, text);
+        public static string TextField(Rect r, string text) => GUIRecorder.TextField(text);
+        public static void DrawTexture(Rect r, Texture tex) { }
+        public static void DrawTexture(Rect r, Texture tex, ScaleMode mode) { }
+        public static void DrawTexture(Rect r, Texture tex, ScaleMode mode, bool alphaBlend) { }
+        public static void DrawTexture(Rect r, Texture tex, ScaleMode mode, bool alphaBlend, float aspect) { }
+        public static void FocusControl(string name) { }
+    }
+
+    public static class GUILayout
+    {
+        public static GUILayoutOption Width(float w) => new GUILayoutOption();
+        public static GUILayoutOption Height(float h) => new GUILayoutOption();
+        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption();
+        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption();
+        public static GUILayoutOption MinHeight(float h) => new GUILayoutOption();
+        public static GUILayoutOption MaxHeight(float h) => new GUILayoutOption();
+        public static GUILayoutOption ExpandWidth(bool e) => new GUILayoutOption();
+        public static GUILayoutOption ExpandHeight(bool e) => new GUILayoutOption();
+
+        public static void Label(string text, params GUILayoutOption[] o) => GUIRecorder.Label(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Label(text);
+        public static void Label(GUIContent content, params GUILayoutOption[] o) => GUIRecorder.Label(content?.text);
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Label(content?.text);
+        public static void Label(Texture image, params GUILayoutOption[] o) { }
+        public static void Box(string text, params GUILayoutOption[] o) => GUIRecorder.Label(text);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Label(text);
+        public static bool Button(string text, params GUILayoutOption[] o) => GUIRecorder.Button(text);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Button(text);
+        public static bool Button(GUIContent content, params GUILayoutOption[] o) => GUIRecorder.Button(content?.text);
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Button(content?.text);
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] o) => GUIRecorder.Toggle(value, text);
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Toggle(value, text);
+        public static string TextField(string text, params GUILayoutOption[] o) => GUIRecorder.TextField(text);
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] o) { var s = GUIRecorder.TextField(text); return s.Length > maxLength ? s.Substring(0, maxLength) : s; }
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.TextField(text);
+        public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] o) => GUIRecorder.Slider(value, min, max);
+        public static void Space(float pixels) { }
+        public static void FlexibleSpace() { }
+        public static void BeginHorizontal(params GUILayoutOption[] o) { }
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] o) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] o) { }
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] o) { }
+        public static void EndVertical() { }
+        public static void BeginArea(Rect r) { }
+        public static void BeginArea(Rect r, GUIStyle style) { }
+        public static void EndArea() { }
+        public static Vector2 BeginScrollView(Vector2 pos, params GUILayoutOption[] o) => pos;
+        public static Vector2 BeginScrollView(Vector2 pos, GUIStyle style, params GUILayoutOption[] o) => pos;
+        public static void EndScrollView() { }
+    }
+
+    public static class Screen
+    {
+        public static int width = 1920, height = 1080;
+    }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState;
+        public static bool visible = true;
+    }
+}
