@@ -64,11 +64,11 @@ namespace PeakChallengeHost
             Tongue = new GameObject("Frog Tongue").AddComponent<FrogTongue>();
 
             Database = new GameObject("ItemDatabase").AddComponent<ItemDatabase>();
-            Food("Apple Berry Red", 0.2f).gameObject.AddComponent<LootData>().spawnWeights[SpawnPool.Normal] = 30;
-            Food("Cooked Meat", 0.4f, ItemTags.Meat);
-            Food("Mushroom Toadstool", 0.1f, ItemTags.Mushroom).gameObject.AddComponent<Action_InflictPoison>();
+            Food("Berrynana", 0.2f).gameObject.AddComponent<LootData>().spawnWeights[SpawnPool.Normal] = 30;
+            Food("CookedMeat", 0.4f, ItemTags.Meat);
+            Food("Toadstool", 0.1f, ItemTags.Mushroom).gameObject.AddComponent<Action_InflictPoison>();
             Food("Marshmallow", 0.1f);
-            Food("Energy Drink", 0.1f);
+            Food("EnergyDrink", 0.1f);
             var bandage = Prefab<Item>("Bandages");
             var heal = bandage.gameObject.AddComponent<Action_ModifyStatus>();
             heal.statusType = CharacterAfflictions.STATUSTYPE.Injury;
@@ -148,6 +148,8 @@ namespace PeakChallengeHost
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+        static string Rest(string[] a, int from) => string.Join(" ", a.Skip(from));
+
         // Runs one command line and returns what it printed (the console's lines during it included).
         public string Execute(string line)
         {
@@ -183,7 +185,7 @@ namespace PeakChallengeHost
                     Frames.Run();
                     break;
                 case "type":
-                    GUIRecorder.Type(int.Parse(a[1]), string.Join(" ", a.Skip(2)));
+                    GUIRecorder.Type(int.Parse(a[1]), Rest(a, 2));
                     Frames.Run();
                     break;
                 case "island":
@@ -233,14 +235,14 @@ namespace PeakChallengeHost
                     Frames.Run();
                     break;
                 case "give":
-                    var given = Spawn(a[1], Local.Center);
+                    var given = Spawn(Rest(a, 1), Local.Center);
                     given.gameObject.SetActive(false);
                     if (!Local.player.AddItem(given)) { Say("inventaire plein"); Object.Destroy(given.gameObject); }
                     Frames.Run();
                     break;
                 case "hold":
                     byte slot = byte.TryParse(a[1], out byte s) ? s
-                        : (byte)Array.FindIndex(Local.player.itemSlots, i => !i.IsEmpty() && i.prefab.name == a[1]);
+                        : (byte)Array.FindIndex(Local.player.itemSlots, i => !i.IsEmpty() && i.prefab.name == Rest(a, 1));
                     Local.refs.items.EquipSlot(Optionable<byte>.Some(slot));
                     Frames.Run();
                     break;
@@ -262,7 +264,7 @@ namespace PeakChallengeHost
                     Frames.Run();
                     break;
                 case "ground":
-                    GUIManager.instance.currentInteractable = Spawn(a[1], Ahead);
+                    GUIManager.instance.currentInteractable = Spawn(Rest(a, 1), Ahead);
                     Frames.Run();
                     break;
                 case "pickup":
@@ -298,7 +300,7 @@ namespace PeakChallengeHost
                     break;
                 case "stamina": Local.UseStamina(F(a[1])); Frames.Run(); break;
                 case "recv":
-                    PhotonNetwork.ReceiveText(int.Parse(a[1]), byte.Parse(a[2]), string.Join(" ", a.Skip(3)));
+                    PhotonNetwork.ReceiveText(int.Parse(a[1]), byte.Parse(a[2]), Rest(a, 3));
                     Frames.Run();
                     break;
                 case "status": Status(); break;

@@ -39,7 +39,7 @@ namespace PeakChallengeMod.Managers
                 try
                 {
                     string json = File.ReadAllText(ConfigFilePath);
-                    var loaded = JsonConvert.DeserializeObject<RunChallengeConfig>(json);
+                    var loaded = JsonConvert.DeserializeObject<RunChallengeConfig>(json, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                     // A file holding "null" or lacking a Challenges array is handled like a
                     // missing file: the built-in defaults replace it and the save below overwrites
                     // it.
