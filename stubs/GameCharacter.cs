@@ -146,7 +146,6 @@ public class Character : MonoBehaviour
 
 public class CharacterData : MonoBehaviour
 {
-    public Character character;
     public PhotonView photonView;
     public bool dead, passedOut, fullyPassedOut;
     public float passedOutOnTheBeach;
@@ -159,14 +158,4 @@ public class CharacterData : MonoBehaviour
     public float fallSeconds, inWater, sinceJump, sincePalJump = 10f;
     public Character carriedPlayer, carrier;
     private Character grabbedPlayer, grabbingPlayer;
-
-    private void Awake() => character = GetComponent<Character>();
-
-    // Takes another scout by the hand (both sides know), or lets go with null.
-    public void GrabPlayer(Character other)
-    {
-        if (grabbedPlayer != null) grabbedPlayer.data.grabbingPlayer = null;
-        grabbedPlayer = other;
-        if (other != null) other.data.grabbingPlayer = character;
-    }
 }

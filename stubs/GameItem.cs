@@ -11,7 +11,7 @@ public enum ItemState { Ground, Held, InBackpack }
 [Flags]
 public enum ItemTags { None = 0, Bird = 1, Berry = 2, Mushroom = 4, Meat = 8, Rock = 16, Idol = 32 }
 
-public class ItemInstanceData { public Guid guid = Guid.NewGuid(); }
+public class ItemInstanceData { }
 
 public class ItemUIData { public string itemName = ""; }
 
@@ -138,7 +138,6 @@ public class ItemComponent : MonoBehaviourPun
 public class ItemCooking : ItemComponent
 {
     public int timesCookedLocal, preCooked;
-    public void Cook() => timesCookedLocal++;
 }
 
 public class ItemSlot
@@ -146,7 +145,6 @@ public class ItemSlot
     public byte itemSlotID;
     public Item prefab;
     public ItemInstanceData data;
-    public ItemSlot() { }
     public ItemSlot(byte slotID) { itemSlotID = slotID; }
     public bool IsEmpty() => prefab == null;
     public virtual void EmptyOut() { prefab = null; data = null; }
@@ -188,7 +186,6 @@ namespace Zorro.Core
     {
         public bool IsSome { get; private set; }
         public T Value { get; private set; }
-        public bool IsNone => !IsSome;
         public static Optionable<T> None => default;
         public static Optionable<T> Some(T value) => new Optionable<T> { IsSome = true, Value = value };
     }

@@ -6,7 +6,6 @@ public class BackpackSlot : ItemSlot
 {
     public enum BackpackType { Backpack, SpecialBackpack, Fannypack }
     public BackpackType backpackType;
-    public BackpackSlot() { }
     public BackpackSlot(byte slotID) : base(slotID) { }
 }
 

@@ -110,7 +110,7 @@ public class VineShooter : ItemComponent
 }
 
 public class ClimbingSpikeComponent : ItemComponent { }
-public class RescueHook : ItemComponent { public float range = 20f; }
+public class RescueHook : ItemComponent { }
 public class TempleEntranceRope : MonoBehaviour { }
 public class MagicBeanVine : MonoBehaviour { }
 public class BerryVine : MonoBehaviour { }

@@ -16,13 +16,6 @@ public class Campfire : MonoBehaviour
         burnTimeLeft = burningFor;
         if (updateSegment) segment++;
     }
-
-    void Update()
-    {
-        if (!lit) return;
-        burnTimeLeft -= Time.deltaTime;
-        if (burnTimeLeft <= 0f) lit = false;
-    }
 }
 
 public class RunManager : MonoBehaviour
@@ -33,7 +26,6 @@ public class RunManager : MonoBehaviour
     void Awake() => Instance = this;
     public void StartRun() { runStarted = true; timeSinceRunStarted = 0f; }
     public void EndGame() => runStarted = false;
-    void Update() { if (runStarted) timeSinceRunStarted += Time.deltaTime; }
 }
 
 public class LoadingScreenHandler : MonoBehaviour
@@ -123,7 +115,6 @@ public class Luggage : Spawner
 public class EmoteWheelData
 {
     public string emoteName, anim;
-    public EmoteWheelData() { }
     public EmoteWheelData(string emoteName, string anim) { this.emoteName = emoteName; this.anim = anim; }
 }
 

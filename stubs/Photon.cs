@@ -23,7 +23,6 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
     }
 }
 
@@ -34,7 +33,6 @@ namespace Photon.Realtime
         public int ActorNumber { get; }
         public string NickName { get; set; } = "";
         public bool IsLocal => this == Photon.Pun.PhotonNetwork.LocalPlayer;
-        public bool IsMasterClient => this == Photon.Pun.PhotonNetwork.MasterClient;
         internal Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName ?? ""; }
         public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }

@@ -7,10 +7,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum HideFlags { HideAndDontSave = 61 }
+    public enum FindObjectsInactive { Include = 1 }
 
     public class Object
     {
@@ -50,21 +48,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var o = (T)Clone(original, null);
-            var t = o is GameObject g ? g.transform : (o as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return o;
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var o = Instantiate(original, position, rotation);
-            (o is GameObject g ? g.transform : (o as Component)?.transform)?.SetParent(parent, true);
-            return o;
-        }
-        public static Object Instantiate(Object original) => Clone(original, null);
 
         static Object Clone(Object original, Transform parent)
         {
@@ -130,11 +113,6 @@ namespace UnityEngine
             GameObject.all.Where(g => inactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>());
         public static T FindAnyObjectByType<T>() where T : Object => AllOf<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => AllOf<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => AllOf<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => AllOf<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object => AllOf<T>(inactive == FindObjectsInactive.Include).ToArray();
     }
 
     public class GameObject : Object
@@ -145,9 +123,7 @@ namespace UnityEngine
         public string tag = "Untagged";
         public int layer;
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -176,7 +152,6 @@ namespace UnityEngine
             foreach (var ch in transform.children.ToList())
                 if (ch.gameObject.activeSelf_) ch.gameObject.NotifyActive(on);
         }
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -211,10 +186,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => components.FirstOrDefault(t.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(components.OfType<T>()); }
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
         public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
@@ -232,8 +204,6 @@ namespace UnityEngine
             foreach (var ch in transform.children.ToList())
                 foreach (var g in ch.gameObject.Tree(inactive)) yield return g;
         }
-        public static GameObject Find(string name) => all.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-        public static GameObject FindWithTag(string tag) => all.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
     }
 
     public class Component : Object
@@ -243,17 +213,10 @@ namespace UnityEngine
         public GameObject gameObject { get => go; internal set => go = value; }
         public Transform transform => go?.transform;
         public override string name { get => go?.name; set { if (go != null) go.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type t) => go.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => go.TryGetComponent(out c);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -270,15 +233,11 @@ namespace UnityEngine
                 if (gameObject != null && gameObject.activeInHierarchy && !destroyed) Frames.Send(this, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => enabled_ && gameObject != null && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public void Invoke(string methodName, float time) => Frames.Send(this, methodName);
-    }
+    public class MonoBehaviour : Behaviour { }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parent_;
@@ -300,12 +259,7 @@ namespace UnityEngine
             if (wasActive != gameObject.activeInHierarchy) gameObject.NotifyActive(!wasActive);
         }
         public Transform root => parent_ == null ? this : parent_.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parent_) if (t == p) return true; return false; }
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => parent_ == null ? 0 : parent_.children.IndexOf(this);
 
         public Vector3 position
         {
@@ -317,12 +271,8 @@ namespace UnityEngine
             get => parent_ == null ? localRotation : parent_.rotation * localRotation;
             set => localRotation = parent_ == null ? value : Quaternion.Inverse(parent_.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parent_ == null ? localScale : Vector3.Scale(parent_.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -330,21 +280,14 @@ namespace UnityEngine
             var s = lossyScale; var l = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : l.x / s.x, s.y == 0 ? 0 : l.y / s.y, s.z == 0 ? 0 : l.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     }
 
     public static class Time
     {
         public static float time, deltaTime, unscaledTime, unscaledDeltaTime, realtimeSinceStartup, fixedTime, timeSinceLevelLoad;
-        public static float fixedDeltaTime = Frames.DeltaTime, timeScale = 1f;
+        public static float fixedDeltaTime = Frames.DeltaTime;
         public static int frameCount;
     }
 
@@ -407,32 +350,15 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
-        public static void LogError(object message) => Console.WriteLine("[Error] " + message);
         public static void LogException(Exception e) => Console.WriteLine("[Exception] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0f) { }
     }
-
-    public static class Application
-    {
-        public static string version = "1.0", productName = "PEAK", persistentDataPath = System.IO.Path.GetTempPath();
-        public static bool isPlaying = true, isFocused = true;
-    }
-
-    [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class HeaderAttribute : Attribute { public HeaderAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public class RequireComponent : Attribute { public RequireComponent(Type t) { } }
 }
 
 namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public float fieldOfView = 60f;
         // Like Unity: the first enabled camera whose GameObject is tagged "MainCamera".
         public static Camera main => GameObject.all.Where(g => g.activeInHierarchy && g.tag == "MainCamera")
             .SelectMany(g => g.components.OfType<Camera>()).FirstOrDefault(c => c.enabled);
@@ -450,7 +376,6 @@ namespace UnityEngine
         public string name;
         public bool loop;
         public float normalizedTime, length;
-        public int shortNameHash => Animator.StringToHash(name ?? "");
         public bool IsName(string n) => name == n;
     }
 
@@ -460,48 +385,14 @@ namespace UnityEngine
         public AnimatorStateInfo currentState;
         // Stand-in only: names of the states that loop when played.
         public readonly HashSet<string> loopingStates = new HashSet<string>();
-        public float speed = 1f;
         public static int StringToHash(string s) { unchecked { int h = (int)2166136261; foreach (char c in s) h = (h ^ c) * 16777619; return h; } }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => currentState;
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f) =>
             currentState = new AnimatorStateInfo { name = stateName, loop = loopingStates.Contains(stateName), normalizedTime = normalizedTime, length = 1f };
         public void SetBool(int id, bool v) => parameters[id] = v;
-        public void SetBool(string n, bool v) => SetBool(StringToHash(n), v);
-        public bool GetBool(int id) => parameters.TryGetValue(id, out var v) && v is bool b && b;
-        public bool GetBool(string n) => GetBool(StringToHash(n));
-        public void SetFloat(int id, float v) => parameters[id] = v;
-        public void SetFloat(string n, float v) => SetFloat(StringToHash(n), v);
-        public float GetFloat(int id) => parameters.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public float GetFloat(string n) => GetFloat(StringToHash(n));
-        public void SetInteger(int id, int v) => parameters[id] = v;
-        public void SetInteger(string n, int v) => SetInteger(StringToHash(n), v);
-        public int GetInteger(int id) => parameters.TryGetValue(id, out var v) && v is int i ? i : 0;
-        public int GetInteger(string n) => GetInteger(StringToHash(n));
-        public void SetTrigger(string n) => parameters[StringToHash(n)] = true;
-        public void SetTrigger(int id) => parameters[id] = true;
-        public void ResetTrigger(string n) => parameters.Remove(StringToHash(n));
     }
 
-    public class Collider : Component
-    {
-        public bool enabled = true, isTrigger;
-        public float radius = 0.5f;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-    }
-
-    public class Rigidbody : Component
-    {
-        public Vector3 velocity, angularVelocity;
-        public float mass = 1f, drag, angularDrag = 0.05f;
-        public bool isKinematic, useGravity = true;
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force) =>
-            velocity += mode == ForceMode.VelocityChange ? f : mode == ForceMode.Impulse ? f / mass : f * Time.fixedDeltaTime / (mode == ForceMode.Force ? mass : 1f);
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-    }
+    public class Collider : Component { }
 
     // Stand-in: what a collision message carries; built by whoever reports the contact.
     public class Collision
@@ -509,16 +400,5 @@ namespace UnityEngine
         public Collider collider;
         public Vector3 relativeVelocity;
         public Collision(Collider other) { collider = other; }
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
-    }
-
-    public static class Physics
-    {
-        public static Vector3 gravity = new Vector3(0, -9.81f, 0);
-        // Colliders on active objects whose sphere (position, radius) touches the given sphere.
-        public static Collider[] OverlapSphere(Vector3 p, float radius) => GameObject.all.Where(g => g.activeInHierarchy)
-            .SelectMany(g => g.components.OfType<Collider>()).Where(c => c.enabled && Vector3.Distance(c.transform.position, p) <= radius + c.radius).ToArray();
     }
 }

@@ -6,11 +6,10 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextClipping { Overflow, Clip }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum FontStyle { Bold = 1 }
+    public enum TextAnchor { UpperCenter = 1, MiddleCenter = 4 }
+    public enum TextClipping { }
+    public enum CursorLockMode { None, Locked }
 
     // Stand-in only: each frame's drawn windows, labels and numbered controls; the host clicks and types through it.
     public static class GUIRecorder
@@ -75,14 +74,6 @@ namespace UnityEngine
             if (Frames.InFrame) Add($"text: \"{value}\"");
             return value;
         }
-        internal static float Slider(float value, float min, float max)
-        {
-            var a = Control("");
-            if (a?.text != null && float.TryParse(a.text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v))
-                value = Mathf.Clamp(v, min, max);
-            if (Frames.InFrame) Add($"slider: {value:0.##} ({min:0.##}-{max:0.##})");
-            return value;
-        }
     }
 
     public class Texture : Object { public int width, height; }
@@ -90,27 +81,17 @@ namespace UnityEngine
     {
         Color[] pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
         static Texture2D white;
         public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4); white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); } return white; } }
     }
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
     public class Font : Object { }
 
     public class GUIContent
     {
-        public string text, tooltip;
-        public Texture image;
-        public GUIContent() { }
+        public string text;
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(Texture image) { this.image = image; }
-        public static GUIContent none => new GUIContent("");
     }
 
     public class GUIStyleState { public Color textColor = Color.white; public Texture2D background; }
@@ -151,7 +132,6 @@ namespace UnityEngine
             padding = R(other.padding); margin = R(other.margin); border = R(other.border); overflow = R(other.overflow);
         }
         public static implicit operator GUIStyle(string styleName) => GUI.skin.Find(styleName);
-        public static GUIStyle none => new GUIStyle();
 
         float LineHeight => (fontSize > 0 ? fontSize : 13) * 1.25f;
         float CharWidth => (fontSize > 0 ? fontSize : 13) * 0.55f;
@@ -164,16 +144,10 @@ namespace UnityEngine
                 count += wordWrap ? Math.Max(1, (int)Math.Ceiling(l.Length / perLine)) : 1;
             return count * LineHeight + padding.vertical;
         }
-        public Vector2 CalcSize(GUIContent content)
-        {
-            var lines = (content?.text ?? "").Split('\n');
-            return new Vector2(lines.Max(l => GUIRecorder.Plain(l).Length) * CharWidth + padding.horizontal, lines.Length * LineHeight + padding.vertical);
-        }
     }
 
     public class GUISkin : Object
     {
-        public Font font;
         public GUIStyle label = new GUIStyle { name = "label", wordWrap = true }, button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter },
             box = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter }, window = new GUIStyle { name = "window" },
             textField = new GUIStyle { name = "textfield" }, textArea = new GUIStyle { name = "textarea", wordWrap = true },
@@ -191,73 +165,34 @@ namespace UnityEngine
     {
         public delegate void WindowFunction(int id);
         public static GUISkin skin = new GUISkin();
-        public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
+        public static Color color = Color.white, backgroundColor = Color.white;
         public static Matrix4x4 matrix = Matrix4x4.identity;
         public static bool enabled = true, changed;
-        public static int depth;
 
         public static Rect Window(int id, Rect rect, WindowFunction func, string title) { GUIRecorder.Line("== " + GUIRecorder.Plain(title) + " =="); func(id); return rect; }
-        public static Rect Window(int id, Rect rect, WindowFunction func, string title, GUIStyle style) => Window(id, rect, func, title);
-        public static Rect Window(int id, Rect rect, WindowFunction func, GUIContent title) => Window(id, rect, func, title?.text);
-        public static void DragWindow() { }
         public static void DragWindow(Rect r) { }
-        public static void Label(Rect r, string text) => GUIRecorder.Label(text);
         public static void Label(Rect r, string text, GUIStyle style) => GUIRecorder.Label(text);
-        public static void Label(Rect r, GUIContent content) => GUIRecorder.Label(content?.text);
         public static void Label(Rect r, GUIContent content, GUIStyle style) => GUIRecorder.Label(content?.text);
-        public static void Box(Rect r, string text) => GUIRecorder.Label(text);
-        public static void Box(Rect r, string text, GUIStyle style) => GUIRecorder.Label(text);
-        public static bool Button(Rect r, string text) => GUIRecorder.Button(text);
-        public static bool Button(Rect r, string text, GUIStyle style) => GUIRecorder.Button(text);
-        public static bool Toggle(Rect r, bool value, string text) => GUIRecorder.Toggle(value, text);
-        public static string TextField(Rect r, string text) => GUIRecorder.TextField(text);
         public static void DrawTexture(Rect r, Texture tex) { }
-        public static void DrawTexture(Rect r, Texture tex, ScaleMode mode) { }
-        public static void DrawTexture(Rect r, Texture tex, ScaleMode mode, bool alphaBlend) { }
-        public static void DrawTexture(Rect r, Texture tex, ScaleMode mode, bool alphaBlend, float aspect) { }
-        public static void FocusControl(string name) { }
     }
 
     public static class GUILayout
     {
         public static GUILayoutOption Width(float w) => new GUILayoutOption();
         public static GUILayoutOption Height(float h) => new GUILayoutOption();
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption();
-        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption();
-        public static GUILayoutOption MinHeight(float h) => new GUILayoutOption();
-        public static GUILayoutOption MaxHeight(float h) => new GUILayoutOption();
-        public static GUILayoutOption ExpandWidth(bool e) => new GUILayoutOption();
-        public static GUILayoutOption ExpandHeight(bool e) => new GUILayoutOption();
 
         public static void Label(string text, params GUILayoutOption[] o) => GUIRecorder.Label(text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Label(text);
-        public static void Label(GUIContent content, params GUILayoutOption[] o) => GUIRecorder.Label(content?.text);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Label(content?.text);
-        public static void Label(Texture image, params GUILayoutOption[] o) { }
-        public static void Box(string text, params GUILayoutOption[] o) => GUIRecorder.Label(text);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Label(text);
         public static bool Button(string text, params GUILayoutOption[] o) => GUIRecorder.Button(text);
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Button(text);
-        public static bool Button(GUIContent content, params GUILayoutOption[] o) => GUIRecorder.Button(content?.text);
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Button(content?.text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] o) => GUIRecorder.Toggle(value, text);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.Toggle(value, text);
         public static string TextField(string text, params GUILayoutOption[] o) => GUIRecorder.TextField(text);
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] o) { var s = GUIRecorder.TextField(text); return s.Length > maxLength ? s.Substring(0, maxLength) : s; }
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] o) => GUIRecorder.TextField(text);
-        public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] o) => GUIRecorder.Slider(value, min, max);
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] o) { }
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] o) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] o) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] o) { }
         public static void EndVertical() { }
-        public static void BeginArea(Rect r) { }
-        public static void BeginArea(Rect r, GUIStyle style) { }
-        public static void EndArea() { }
-        public static Vector2 BeginScrollView(Vector2 pos, params GUILayoutOption[] o) => pos;
         public static Vector2 BeginScrollView(Vector2 pos, GUIStyle style, params GUILayoutOption[] o) => pos;
         public static void EndScrollView() { }
     }

@@ -8,8 +8,6 @@ namespace UnityEngine.InputSystem
         public void Press() => pending = true;
         internal void BeginFrame() { pressed = pending; pending = false; }
         public bool wasPressedThisFrame => pressed;
-        public bool isPressed => pressed;
-        public bool wasReleasedThisFrame => false;
     }
 
     public class Keyboard
