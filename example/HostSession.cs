@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Photon.Pun;
@@ -26,6 +27,7 @@ namespace PeakChallengeHost
         public Rope Rope;
         public FrogTongue Tongue;
         readonly StringBuilder _out = new StringBuilder();
+        readonly List<string> _loopingEmotes = new List<string>();
         int _nextViewId = 100;
 
         public HostSession(string configDir = null, bool sakura = false)
@@ -55,6 +57,7 @@ namespace PeakChallengeHost
                 new EmoteWheelData("Play Dead", "A_Scout_Emote_PlayDead"),
                 new EmoteWheelData("Backflip", "A_Scout_Emote_Backflip"),
             };
+            _loopingEmotes.Add("A_Scout_Emote_Dance1"); // the dance loops until it is left
             Fire = new GameObject("Campfire").AddComponent<Campfire>();
             Fire.transform.position = new Vector3(0f, 0f, 30f);
             Rope = new GameObject("Rope").AddComponent<Rope>();
@@ -68,6 +71,7 @@ namespace PeakChallengeHost
             Food("Toadstool", 0.1f, ItemTags.Mushroom).gameObject.AddComponent<Action_InflictPoison>();
             Food("Marshmallow", 0.1f);
             Food("EnergyDrink", 0.1f);
+            Food("MCFood_Cooked_Beef", 0.4f); // a Minecraft Foods add-on item, known by its name form
             var bandage = Prefab<Item>("Bandages");
             var heal = bandage.gameObject.AddComponent<Action_ModifyStatus>();
             heal.statusType = CharacterAfflictions.STATUSTYPE.Injury;
@@ -124,6 +128,7 @@ namespace PeakChallengeHost
             c.characterName = name;
             c.refs.view.Owner = owner;
             c.refs.view.ViewID = _nextViewId++;
+            c.refs.animator.loopingStates.UnionWith(_loopingEmotes);
             c.transform.position = position;
             return c;
         }
@@ -141,7 +146,9 @@ namespace PeakChallengeHost
         public Character Find(string name) =>
             name == "me" ? Local : Others.TryGetValue(name, out var c) ? c : throw new ArgumentException("joueur inconnu : " + name);
 
-        Vector3 Ahead => Local.transform.position + Local.data.lookDirection.normalized;
+        Vector3 Ahead => AheadOf(Local);
+
+        static Vector3 AheadOf(Character c) => c.transform.position + c.data.lookDirection.normalized;
 
         void Say(string text) => _out.AppendLine(text);
 
@@ -158,7 +165,7 @@ namespace PeakChallengeHost
             var console = Console.Out;
             var captured = new StringWriter();
             Console.SetOut(captured);
-            try { Run(a, line.Trim()); }
+            try { Run(a, line.TrimStart()); }
             catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is IndexOutOfRangeException || ex is KeyNotFoundException)
             {
                 Say("erreur : " + ex.Message);
@@ -180,11 +187,11 @@ namespace PeakChallengeHost
                 case "screen": Say(GUIRecorder.Screen()); break;
                 case "click":
                     if (int.TryParse(a[1], out int n)) GUIRecorder.Click(n);
-                    else if (!GUIRecorder.Click(line.Substring(6))) Say("aucun contrôle : " + line.Substring(6));
+                    else if (!GUIRecorder.Click(line.Substring(6).TrimEnd())) Say("aucun contrôle : " + line.Substring(6).TrimEnd());
                     Frames.Run();
                     break;
                 case "type":
-                    GUIRecorder.Type(int.Parse(a[1]), Rest(a, 2));
+                    GUIRecorder.Type(int.Parse(a[1]), Regex.Replace(line, @"^\S+\s+\S+ ?", ""));
                     Frames.Run();
                     break;
                 case "island":
@@ -200,13 +207,18 @@ namespace PeakChallengeHost
                     break;
                 case "campfire": Fire.Light_Rpc(true, 180f); Frames.Run(); break;
                 case "luggage":
+                    c = a.Length > 1 ? Find(a[1]) : Local;
                     var luggage = new GameObject("Luggage").AddComponent<Luggage>();
                     luggage.gameObject.AddComponent<PhotonView>().ViewID = _nextViewId++;
-                    luggage.transform.position = Ahead;
-                    luggage.Interact_CastFinished(Local);
+                    luggage.transform.position = AheadOf(c);
+                    luggage.Interact_CastFinished(c);
                     Say("objets : " + string.Join(", ", luggage.spawnedItems.Select(i => i.GetName())));
                     Say("poids : " + string.Join(", ", LootData.lastWeights.Select(kv =>
                         $"{(ItemDatabase.TryGetItem(kv.Key, out Item p) ? p.name : kv.Key.ToString())}={kv.Value}")));
+                    break;
+                case "master":
+                    if (!PhotonNetwork.SetMasterClient(Find(a[1]).refs.view.Owner)) Say("pas de room");
+                    Frames.Run();
                     break;
                 case "player":
                     Others[a[1]] = NewCharacter(a[1], PhotonNetwork.AddPlayer(a[1]), new Vector3(F(a[2]), 0f, F(a[3])));
@@ -222,6 +234,10 @@ namespace PeakChallengeHost
                     Frames.Run();
                     break;
                 case "kill": Find(a[1]).data.dead = true; Frames.Run(); break;
+                case "interact":
+                    Find(a[1]).GetComponent<CharacterInteractible>().Interact_CastFinished(Local);
+                    Frames.Run();
+                    break;
                 case "touch":
                     Local.GetComponent<Bodypart>().OnCollisionEnter(new Collision(Find(a[1]).GetComponent<Collider>()));
                     Frames.Run();
@@ -240,9 +256,10 @@ namespace PeakChallengeHost
                     Frames.Run();
                     break;
                 case "hold":
-                    byte slot = byte.TryParse(a[1], out byte s) ? s
-                        : (byte)Array.FindIndex(Local.player.itemSlots, i => !i.IsEmpty() && i.prefab.name == Rest(a, 1));
-                    Local.refs.items.EquipSlot(Optionable<byte>.Some(slot));
+                    int slot = byte.TryParse(a[1], out byte s) ? s
+                        : Array.FindIndex(Local.player.itemSlots, i => !i.IsEmpty() && i.prefab.name == Rest(a, 1));
+                    if (slot < 0) throw new ArgumentException("pas dans l'inventaire : " + Rest(a, 1));
+                    Local.refs.items.EquipSlot(Optionable<byte>.Some((byte)slot));
                     Frames.Run();
                     break;
                 case "use":
@@ -297,7 +314,17 @@ namespace PeakChallengeHost
                     else Local.refs.afflictions.AddStatus(type, amount);
                     Frames.Run();
                     break;
-                case "stamina": Local.UseStamina(F(a[1])); Frames.Run(); break;
+                case "stamina":
+                    if (F(a[1]) < 0f) Local.AddStamina(-F(a[1])); else Local.UseStamina(F(a[1]));
+                    Frames.Run();
+                    break;
+                case "scroll":
+                    Local.input.holdSlotForward = a[1] == "+";
+                    Local.input.holdSlotBackward = a[1] == "-";
+                    Frames.Run();
+                    Local.input.holdSlotForward = Local.input.holdSlotBackward = false;
+                    Frames.Run();
+                    break;
                 case "recv":
                     PhotonNetwork.ReceiveText(int.Parse(a[1]), byte.Parse(a[2]), Rest(a, 3));
                     Frames.Run();
@@ -318,7 +345,9 @@ namespace PeakChallengeHost
                 + $" | sac:{(Local.player.backpackSlot.IsEmpty() ? "-" : Local.player.backpackSlot.prefab.name)}"
                 + $" | main:{(Local.data.currentItem != null ? Local.data.currentItem.name : "-")}");
             Say($"emote : {Local.refs.animations.currentEmote ?? "-"}");
-            Say($"caméra : secousse {GamefeelHandler.instance.rotationShake.magnitude:0.###}, fov {Camera.main.fieldOfView:0.#}");
+            Say($"caméra : secousse {GamefeelHandler.instance.rotationShake.magnitude:0.###}, fov {Camera.main.fieldOfView:0.#}"
+                + $", chute {Object.FindAnyObjectByType<FallPost>().GetComponent<PostVolume>().weight:0.##}"
+                + $", évanouissement {Object.FindAnyObjectByType<PassOutPost>().GetComponent<PostVolume>().weight:0.##}");
             foreach (var kv in Others)
             {
                 var d = kv.Value.data;

@@ -21,25 +21,17 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata;
-        public BaseUnityPlugin Instance;
-    }
+    public class PluginInfo { }
 
     public static class Paths
     {
@@ -63,7 +55,7 @@ namespace BepInEx.Logging
 namespace BepInEx.Configuration
 {
     // Only here so that `using BepInEx.Configuration;` compiles; nothing calls it.
-    public class ConfigFile { }
+    internal class ConfigFile { }
 }
 
 namespace BepInEx.Bootstrap
@@ -77,7 +69,7 @@ namespace BepInEx.Bootstrap
         {
             var meta = plugin.GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new ArgumentException(plugin.GetType().Name + " has no BepInPlugin attribute");
-            return PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
+            return PluginInfos[meta.GUID] = new PluginInfo();
         }
     }
 }

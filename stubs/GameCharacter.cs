@@ -39,7 +39,6 @@ public class Character : MonoBehaviour
     {
         data = Part<CharacterData>();
         refs = new CharacterRefs { view = Part<PhotonView>(), animator = Part<Animator>() };
-        refs.animator.loopingStates.Add("A_Scout_Emote_Dance1");
         refs.afflictions = Part<CharacterAfflictions>();
         refs.movement = Part<CharacterMovement>();
         input = Part<CharacterInput>();

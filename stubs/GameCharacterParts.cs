@@ -270,7 +270,6 @@ public class CharacterItems : MonoBehaviour
         item.gameObject.SetActive(false);
         if (!character.player.tempFullSlot.IsEmpty()) DropItemFromSlotRPC(250, character.Center);
         character.player.tempFullSlot.prefab = item;
-        character.player.tempFullSlot.data = item.data;
         EquipSlot(Optionable<byte>.Some(250));
     }
 

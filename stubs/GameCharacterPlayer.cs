@@ -1,11 +1,11 @@
 // Stand-in for the game's Player (a scout's inventory), Bodypart, CharacterInteractible, FrogTongue and Ascents.
 using Photon.Pun;
 using UnityEngine;
-using Zorro.Core;
 
 // Slots hold the item objects themselves, kept inactive while stowed. AddItem must stay Player's member 16
 // (fields, properties and methods in order) so that AddToSlot compiles to <AddItem>g__AddToSlot|16_0, the name the
-// plug-in patches: adding or removing a member above AddItem breaks that patch.
+// plug-in patches: adding or removing a member above AddItem breaks that patch. The three padding fields below
+// are there for that alone.
 public class Player : MonoBehaviour
 {
     public const byte BackpackSlotID = 3;
@@ -16,16 +16,16 @@ public class Player : MonoBehaviour
     public BackpackSlot backpackSlot;
     public Character character;
     public PhotonView view;
-    public bool IsLocal => view != null && view.IsMine;
+    private int padding1, padding2, padding3;
 
     private void Awake()
     {
         character = GetComponent<Character>();
         view = GetComponent<PhotonView>();
         itemSlots = new ItemSlot[3];
-        for (byte i = 0; i < itemSlots.Length; i++) itemSlots[i] = new ItemSlot(i);
-        tempFullSlot = new ItemSlot(TempSlotID);
-        backpackSlot = new BackpackSlot(BackpackSlotID);
+        for (byte i = 0; i < itemSlots.Length; i++) itemSlots[i] = new ItemSlot();
+        tempFullSlot = new ItemSlot();
+        backpackSlot = new BackpackSlot();
     }
 
     private void OnDestroy()
@@ -41,11 +41,6 @@ public class Player : MonoBehaviour
         if (slotID == TempSlotID) return tempFullSlot;
         if (slotID == BackpackSlotID) return backpackSlot;
         return slotID < itemSlots.Length ? itemSlots[slotID] : null;
-    }
-
-    public void EmptySlot(Optionable<byte> slotID)
-    {
-        if (slotID.IsSome) GetItemSlot(slotID.Value)?.EmptyOut();
     }
 
     public bool HasEmptySlot(ushort itemID)
@@ -67,7 +62,6 @@ public class Player : MonoBehaviour
             {
                 if (slot == null || !slot.IsEmpty()) continue;
                 slot.prefab = toAdd;
-                slot.data = toAdd.data;
                 return true;
             }
             return false;

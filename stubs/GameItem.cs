@@ -27,7 +27,7 @@ public class Item : MonoBehaviour
     public Item isSecretlyOtherItemPrefab;
     public Optionable<BackpackReference> backpackReference;
     public ItemInstanceData data;
-    public bool isUsingPrimary, isUsingSecondary, consuming;
+    public bool isUsingPrimary, consuming;
     public float overrideProgress;
     public bool overrideForceProgress;
     public ItemActionBase[] itemActions = new ItemActionBase[0];
@@ -51,9 +51,10 @@ public class Item : MonoBehaviour
         if (!itemActions.Contains(action)) itemActions = itemActions.Append(action).ToArray();
     }
 
-    // Picks the item up into the interactor's inventory (from the ground or from a backpack).
+    // Picks the item up into the interactor's inventory (from the ground or from a backpack); a stowed or held one is already taken.
     public virtual void Interact(Character interactor)
     {
+        if (!gameObject.activeSelf || itemState == ItemState.Held) return;
         Player player = interactor != null ? interactor.player : null;
         if (blockInteraction || player == null || !player.AddItem(this)) { DenyPickupRPC(); return; }
         if (itemState == ItemState.InBackpack && backpackReference.IsSome) backpackReference.Value.Remove(this);
@@ -105,10 +106,8 @@ public class Item : MonoBehaviour
 
     public bool CanUseSecondary() => itemState == ItemState.Held && holderCharacter != null && !consuming;
 
-    public void StartUseSecondary()
-    {
-        if (CanUseSecondary()) isUsingSecondary = true;
-    }
+    // Secondary uses (placing a spike...) have no effect here; the plug-in patches this call.
+    public void StartUseSecondary() { }
 
     public string GetName() => GetItemName(data);
 
@@ -142,12 +141,9 @@ public class ItemCooking : ItemComponent
 
 public class ItemSlot
 {
-    public byte itemSlotID;
     public Item prefab;
-    public ItemInstanceData data;
-    public ItemSlot(byte slotID) { itemSlotID = slotID; }
     public bool IsEmpty() => prefab == null;
-    public virtual void EmptyOut() { prefab = null; data = null; }
+    public virtual void EmptyOut() => prefab = null;
 }
 
 // The item prefabs of the game, by id and by name.

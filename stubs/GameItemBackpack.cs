@@ -6,7 +6,6 @@ public class BackpackSlot : ItemSlot
 {
     public enum BackpackType { Backpack, SpecialBackpack, Fannypack }
     public BackpackType backpackType;
-    public BackpackSlot(byte slotID) : base(slotID) { }
 }
 
 public class BackpackData
@@ -15,7 +14,7 @@ public class BackpackData
     public BackpackData(int slots = 4)
     {
         itemSlots = new ItemSlot[slots];
-        for (int i = 0; i < slots; i++) itemSlots[i] = new ItemSlot((byte)i);
+        for (int i = 0; i < slots; i++) itemSlots[i] = new ItemSlot();
     }
 }
 
@@ -58,7 +57,6 @@ public class Backpack : Item
         BackpackSlot slot = interactor != null && interactor.player != null ? interactor.player.GetBackpackSlot() : null;
         if (slot == null || !slot.IsEmpty()) { DenyPickupRPC(); return; }
         slot.prefab = this;
-        slot.data = data;
         slot.backpackType = backpackType;
         holderCharacter = interactor;
         gameObject.SetActive(false);
@@ -72,7 +70,6 @@ public class Backpack : Item
         {
             if (!slots[i].IsEmpty()) continue;
             slots[i].prefab = item;
-            slots[i].data = item.data;
             visuals.spawnedItems[i] = item;
             item.itemState = ItemState.InBackpack;
             item.holderCharacter = null;

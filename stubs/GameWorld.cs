@@ -4,28 +4,21 @@ using System.Linq;
 using UnityEngine;
 using Photon.Pun;
 
+// Lighting a campfire (the plug-in patches Light_Rpc); no fire burns here.
 public class Campfire : MonoBehaviour
 {
-    public bool forceLit, lit;
-    public float burnTimeLeft;
-    public static int segment;
+    public bool forceLit;
 
-    public void Light_Rpc(bool updateSegment, float burningFor)
-    {
-        lit = true;
-        burnTimeLeft = burningFor;
-        if (updateSegment) segment++;
-    }
+    public void Light_Rpc(bool updateSegment, float burningFor) { }
 }
 
+// The run's start and end (the plug-in patches both); nothing else of the run is kept here.
 public class RunManager : MonoBehaviour
 {
     public static RunManager Instance;
-    public bool runStarted;
-    public float timeSinceRunStarted;
     void Awake() => Instance = this;
-    public void StartRun() { runStarted = true; timeSinceRunStarted = 0f; }
-    public void EndGame() => runStarted = false;
+    public void StartRun() { }
+    public void EndGame() { }
 }
 
 public class LoadingScreenHandler : MonoBehaviour
@@ -40,6 +33,7 @@ public class LootData : MonoBehaviour
 {
     public bool banInSolo;
     public Dictionary<SpawnPool, int> spawnWeights = new Dictionary<SpawnPool, int>();
+    // Stand-in only: the weights of the last draw, for the host to print.
     public static Dictionary<ushort, int> lastWeights = new Dictionary<ushort, int>();
 
     // Draws `count` item ids from the database with the pool's weights (after validation).
@@ -81,6 +75,7 @@ public class Spawner : MonoBehaviourPun
 {
     public SpawnPool spawnPool = SpawnPool.Normal;
     public int spawnCount = 3;
+    // Stand-in only: what this spawner spawned, for the host to print.
     public List<Item> spawnedItems = new List<Item>();
 
     // Spawns items drawn from the loot pool, on the ground at the spawner.
@@ -181,17 +176,10 @@ public class PassOutPost : MonoBehaviour
     }
 }
 
-// The stamina bar shows the local character's stamina.
+// The stamina bar: redrawn when asked; no renderer here.
 public class StaminaBar
 {
-    public float shownStamina, shownExtraStamina;
-    public void ChangeBar()
-    {
-        Character c = Character.localCharacter;
-        if (c == null || c.data == null) return;
-        shownStamina = c.data.currentStamina;
-        shownExtraStamina = c.data.extraStamina;
-    }
+    public void ChangeBar() { }
 }
 
 public class GUIManager : MonoBehaviour

@@ -3,7 +3,7 @@
 // (another player joins), PhotonNetwork.ReceiveText (an event from another player arrives), and one
 // Console line per event that leaves for other players:
 //   [Photon] event CODE from ACTOR to RECEIVERS: CONTENT
-// (RECEIVERS: All, Others, MasterClient or "actors 2,3"; CONTENT: the string content as is).
+// (RECEIVERS: All, MasterClient or "actors 2,3"; CONTENT: the string content as is).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,8 +21,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -34,7 +33,6 @@ namespace Photon.Realtime
         public string NickName { get; set; } = "";
         public bool IsLocal => this == Photon.Pun.PhotonNetwork.LocalPlayer;
         internal Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName ?? ""; }
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 
     public class Room
@@ -42,7 +40,7 @@ namespace Photon.Realtime
         public int PlayerCount => Photon.Pun.PhotonNetwork.PlayerList.Length;
     }
 
-    public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
+    public enum ReceiverGroup : byte { All = 1, MasterClient = 2 }
 
     public class RaiseEventOptions
     {
@@ -82,11 +80,12 @@ namespace Photon.Pun
         private static readonly List<Player> _players = new List<Player> { new Player(1, "") };
         private static readonly Room _room = new Room();
         private static int _nextActor = 2;
+        private static Player _master;
 
         public static Player LocalPlayer => _players[0];
-        // Solo until another player joins; the local player (actor 1) is then the master client.
+        // Solo until another player joins; the local player (actor 1) is then the master client, until SetMasterClient.
         public static bool InRoom => _players.Count > 1;
-        public static Player MasterClient => InRoom ? _players[0] : null;
+        public static Player MasterClient => InRoom ? (_players.Contains(_master) ? _master : _players[0]) : null;
         public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
         public static Player[] PlayerList => InRoom ? _players.ToArray() : new Player[0];
         public static Room CurrentRoom => InRoom ? _room : null;
@@ -99,11 +98,20 @@ namespace Photon.Pun
             return p;
         }
 
+        // Hands the master client role to a player of the room.
+        public static bool SetMasterClient(Player masterClientPlayer)
+        {
+            if (!InRoom || !_players.Contains(masterClientPlayer)) return false;
+            _master = masterClientPlayer;
+            return true;
+        }
+
         // Back to solo: the other players are gone, the local player stays actor 1.
         public static bool LeaveRoom(bool becomeInactive = true)
         {
             _players.RemoveRange(1, _players.Count - 1);
             _nextActor = 2;
+            _master = null;
             return true;
         }
 

@@ -19,7 +19,6 @@ namespace UnityEngine
         public virtual string name { get => objName; set => objName = value; }
         public HideFlags hideFlags;
         public int GetInstanceID() => instanceId;
-        public override string ToString() => name + " (" + GetType().Name + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => instanceId;
 
@@ -286,9 +285,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime, unscaledTime, unscaledDeltaTime, realtimeSinceStartup, fixedTime, timeSinceLevelLoad;
+        public static float time, deltaTime, realtimeSinceStartup;
         public static float fixedDeltaTime = Frames.DeltaTime;
-        public static int frameCount;
     }
 
     // Stand-in only: the frame loop the host drives.
@@ -327,10 +325,9 @@ namespace UnityEngine
         static void Frame()
         {
             InFrame = true;
-            Time.frameCount++;
-            Time.deltaTime = Time.unscaledDeltaTime = Time.fixedDeltaTime = DeltaTime;
-            Time.time += DeltaTime; Time.unscaledTime += DeltaTime; Time.fixedTime += DeltaTime;
-            Time.realtimeSinceStartup += DeltaTime; Time.timeSinceLevelLoad += DeltaTime;
+            Time.deltaTime = Time.fixedDeltaTime = DeltaTime;
+            Time.time += DeltaTime;
+            Time.realtimeSinceStartup += DeltaTime;
             InputSystem.Keyboard.current?.BeginFrame();
             var live = Live();
             foreach (var b in live)
@@ -375,7 +372,6 @@ namespace UnityEngine
     {
         public string name;
         public bool loop;
-        public float normalizedTime, length;
         public bool IsName(string n) => name == n;
     }
 
@@ -388,7 +384,7 @@ namespace UnityEngine
         public static int StringToHash(string s) { unchecked { int h = (int)2166136261; foreach (char c in s) h = (h ^ c) * 16777619; return h; } }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => currentState;
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f) =>
-            currentState = new AnimatorStateInfo { name = stateName, loop = loopingStates.Contains(stateName), normalizedTime = normalizedTime, length = 1f };
+            currentState = new AnimatorStateInfo { name = stateName, loop = loopingStates.Contains(stateName) };
         public void SetBool(int id, bool v) => parameters[id] = v;
     }
 

@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum FontStyle { Bold = 1 }
     public enum TextAnchor { UpperCenter = 1, MiddleCenter = 4 }
-    public enum TextClipping { }
     public enum CursorLockMode { None, Locked }
 
     // Stand-in only: each frame's drawn windows, labels and numbered controls; the host clicks and types through it.
@@ -51,7 +50,7 @@ namespace UnityEngine
             if (!Frames.InFrame) return null;
             texts.Add(Plain(text));
             if (!GUI.enabled || !current.TryGetValue(texts.Count, out var a)) return null;
-            current.Remove(texts.Count); GUI.changed = true;
+            current.Remove(texts.Count);
             return a;
         }
         static void Add(string line) => lines.Add($"#{texts.Count} {line}" + (GUI.enabled ? "" : " (disabled)"));
@@ -76,17 +75,16 @@ namespace UnityEngine
         }
     }
 
-    public class Texture : Object { public int width, height; }
+    public class Texture : Object { }
     public class Texture2D : Texture
     {
         Color[] pixels;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height) { pixels = new Color[width * height]; }
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
         public void Apply() { }
         static Texture2D white;
         public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4); white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); } return white; } }
     }
-    public class Font : Object { }
 
     public class GUIContent
     {
@@ -94,7 +92,7 @@ namespace UnityEngine
         public GUIContent(string text) { this.text = text; }
     }
 
-    public class GUIStyleState { public Color textColor = Color.white; public Texture2D background; }
+    public class GUIStyleState { public Color textColor = Color.white; }
     public class RectOffset
     {
         public int left, right, top, bottom;
@@ -110,26 +108,18 @@ namespace UnityEngine
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public TextClipping clipping;
-        public bool wordWrap, richText = true, stretchWidth = true, stretchHeight;
-        public float fixedWidth, fixedHeight;
-        public Vector2 contentOffset;
-        public Font font;
-        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState(),
-            onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
-        public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
+        public bool wordWrap, richText = true;
+        public float fixedHeight;
+        public GUIStyleState normal = new GUIStyleState();
+        public RectOffset padding = new RectOffset();
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; clipping = other.clipping;
-            wordWrap = other.wordWrap; richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; contentOffset = other.contentOffset; font = other.font;
-            GUIStyleState S(GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
-            normal = S(other.normal); hover = S(other.hover); active = S(other.active); focused = S(other.focused);
-            onNormal = S(other.onNormal); onHover = S(other.onHover); onActive = S(other.onActive); onFocused = S(other.onFocused);
-            RectOffset R(RectOffset r) => new RectOffset(r.left, r.right, r.top, r.bottom);
-            padding = R(other.padding); margin = R(other.margin); border = R(other.border); overflow = R(other.overflow);
+            name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            wordWrap = other.wordWrap; richText = other.richText; fixedHeight = other.fixedHeight;
+            normal = new GUIStyleState { textColor = other.normal.textColor };
+            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
         }
         public static implicit operator GUIStyle(string styleName) => GUI.skin.Find(styleName);
 
@@ -148,14 +138,9 @@ namespace UnityEngine
 
     public class GUISkin : Object
     {
-        public GUIStyle label = new GUIStyle { name = "label", wordWrap = true }, button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter },
-            box = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter }, window = new GUIStyle { name = "window" },
-            textField = new GUIStyle { name = "textfield" }, textArea = new GUIStyle { name = "textarea", wordWrap = true },
-            toggle = new GUIStyle { name = "toggle" }, horizontalSlider = new GUIStyle { name = "horizontalslider" },
-            horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" }, scrollView = new GUIStyle { name = "scrollview" },
-            verticalScrollbar = new GUIStyle { name = "verticalscrollbar" };
+        public GUIStyle label = new GUIStyle { name = "label", wordWrap = true }, box = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
         public GUIStyle Find(string styleName) =>
-            new[] { label, button, box, window, textField, textArea, toggle, horizontalSlider, horizontalSliderThumb, scrollView, verticalScrollbar }
+            new[] { label, box }
                 .FirstOrDefault(s => string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) ?? new GUIStyle { name = styleName };
     }
 
@@ -167,7 +152,7 @@ namespace UnityEngine
         public static GUISkin skin = new GUISkin();
         public static Color color = Color.white, backgroundColor = Color.white;
         public static Matrix4x4 matrix = Matrix4x4.identity;
-        public static bool enabled = true, changed;
+        public static bool enabled = true;
 
         public static Rect Window(int id, Rect rect, WindowFunction func, string title) { GUIRecorder.Line("== " + GUIRecorder.Plain(title) + " =="); func(id); return rect; }
         public static void DragWindow(Rect r) { }

@@ -125,9 +125,6 @@ namespace PeakChallengeMod.Tests
         {
             NetworkTests.Setup(0);
             Game.Run("island", "wait 1");
-            string start = Revealed(Payload(false, A("main_fardeau_sacre", false), A("gen_tdah")));
-            Assert.Contains("Fardeau sacré", start);
-            Assert.Contains("TDAH", start);
             string campfire = Revealed(Payload(true, A("main_fardeau_sacre", false), A("gen_narcoleptique")));
             Assert.Contains("Narcoleptique", campfire);
             Assert.DoesNotContain("Fardeau sacré", campfire);

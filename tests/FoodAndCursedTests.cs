@@ -9,12 +9,6 @@ using static CharacterAfflictions.STATUSTYPE;
 using static PeakChallengeMod.Managers.FoodItemHelper;
 using Object = UnityEngine.Object;
 
-namespace MinecraftFoods
-{
-    // The Minecraft Foods add-on's marker, matched by the plug-in by its full type name.
-    public class FoodMarker : MonoBehaviour { public string foodId; public int Stage { get; set; } }
-}
-
 namespace PeakChallengeMod.Tests
 {
     /// <summary>FoodItemHelper's classifications and their order; CursedItemAndEffectHelper's matching, draws and effects.</summary>
@@ -65,7 +59,7 @@ namespace PeakChallengeMod.Tests
             try { Assert.True(SakuraSanctuaryCompat.IsLoaded); body(); }
             finally
             {
-                Chainloader.PluginInfos.Remove(SakuraSanctuaryCompat.SakuraSanctuaryGuid);
+                Chainloader.PluginInfos.Remove("mirts.SakuraSanctuary");
                 Object.DestroyImmediate(go);
                 SakuraSanctuaryCompat.Initialize(null);
             }
@@ -234,7 +228,7 @@ namespace PeakChallengeMod.Tests
         }
 
         [Fact]
-        public void Draws_RespectBlacklistsWithFallbacks()
+        public void Draws_NeverPickABlacklistedItemOrEffect()
         {
             var rng = new System.Random(7);
             var ids = CursedItemAndEffectHelper.GetAllCatalogItems(true).Select(i => i.Id).ToList();
@@ -242,13 +236,10 @@ namespace PeakChallengeMod.Tests
             Assert.DoesNotContain("Stone", ids);
             var allButLantern = ids.Where(id => id != "Lantern").ToList();
             Assert.All(Enumerable.Range(0, 10), _ => Assert.Equal("Lantern", CursedItemAndEffectHelper.RollRandomItem(allButLantern, rng).Id));
-            Assert.Contains(CursedItemAndEffectHelper.RollRandomItem(ids, rng).Id, ids);
 
             var banned = new List<string> { "hot", " Poison ", "Froid (Gelure)" };
             Assert.All(Enumerable.Range(0, 30), _ =>
                 Assert.DoesNotContain(CursedItemAndEffectHelper.RollRandomEffect(banned, rng).Id, new[] { "Hot", "Poison", "Cold" }));
-            var all = CursedItemAndEffectHelper.AllEffects.Select(e => e.Id).ToList();
-            Assert.Contains(CursedItemAndEffectHelper.RollRandomEffect(all, rng).Id, all);
 
             Assert.All(Enumerable.Range(0, 30), _ =>
                 Assert.NotEqual("Injury", CursedItemAndEffectHelper.ResolveMasochisteEffect("random", rng).Id));

@@ -17,7 +17,7 @@ namespace PeakChallengeMod.Tests
 {
     /// <summary>
     /// The one example host of the test run (the plug-in loaded as the mod loader does), and the
-    /// steps that put it back in the airport with the default config between tests.
+    /// steps that put it back in the airport with the default config.
     /// </summary>
     public static class Game
     {
@@ -38,7 +38,7 @@ namespace PeakChallengeMod.Tests
             var host = Host;
             host.Execute("airport");
             if (ChallengeConfigUI.Instance.IsOpen) host.Execute("key F3");
-            // A fresh window, as Plugin.Awake adds it: no tab, editor or dropdown left open by a test.
+            // A fresh window, as Plugin.Awake adds it: first tab, no editor or dropdown open.
             var ui = ChallengeConfigUI.Instance.gameObject;
             UnityEngine.Object.DestroyImmediate(ChallengeConfigUI.Instance);
             ui.AddComponent<ChallengeConfigUI>();
@@ -83,11 +83,11 @@ namespace PeakChallengeMod.Tests
 
         public static float Status(CharacterAfflictions.STATUSTYPE type) => Local.refs.afflictions.GetCurrentStatus(type);
 
-        /// <summary>Runs the example program itself (a new process) with these options and commands.</summary>
-        public static string RunProgram(string options, params string[] lines)
+        /// <summary>Runs the example program itself (a new process) on this config folder (null: a new one), with these options and commands.</summary>
+        public static string RunProgram(string dir, string options, params string[] lines)
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "PeakChallengeHost.dll");
-            string dir = Path.Combine(Path.GetTempPath(), "peak-host-" + Guid.NewGuid().ToString("N"));
+            dir ??= Path.Combine(Path.GetTempPath(), "peak-host-" + Guid.NewGuid().ToString("N"));
             var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" \"{dir}\" {options}")
             {
                 RedirectStandardInput = true,

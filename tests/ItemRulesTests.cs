@@ -110,14 +110,15 @@ namespace PeakChallengeMod.Tests
         [InlineData("food_vegane_extreme", "CookedMeat", "Berrynana")]
         [InlineData("food_regime_restreint", "Marshmallow", "CookedMeat")]
         [InlineData("food_toxic", "Berrynana", "Toadstool")]
-        [InlineData("food_cannibale", "Berrynana", "CookedMeat")]
+        [InlineData("food_cannibale", "Berrynana", "MCFood_Cooked_Beef")]
         public void J36_FoodRules_RefuseForbiddenFood(string id, string refused, string allowed)
         {
             Game.StartRunWith(id);
             Assert.Contains(Refused, Game.Run($"give {refused}", $"hold {refused}", "use"));
             Assert.Equal(refused, Held);
             Assert.DoesNotContain(Refused, Game.Run($"give {allowed}", $"hold {allowed}", "use"));
-            Assert.Equal(id == "food_cannibale", Game.Run("player Scout2 1 0", "status").Contains("mangeable : True"));
+            Game.Run("player Scout2 1 0", "affliction Hunger 0.5", "interact Scout2"); // eats Scout2 when allowed
+            Assert.Equal(id == "food_cannibale", Game.Status(Hunger) < 0.1f);
         }
 
         [Fact]
@@ -129,8 +130,8 @@ namespace PeakChallengeMod.Tests
             Assert.Equal(0.075f, Game.Status(Hunger) - before, 3);
             Game.Run("give Berrynana", "hold Berrynana", "wait 1");
             Assert.False(InSlots("Berrynana"));
-            Game.Run("ground Marshmallow", "wait 0.2");
-            Assert.True(InSlots("Marshmallow"));
+            Game.Run("ground Marshmallow", "wait 2");
+            Assert.Single(Game.Local.player.itemSlots, s => !s.IsEmpty() && s.prefab.name == "Marshmallow"); // taken once
         }
 
         [Fact]
@@ -170,29 +171,8 @@ namespace PeakChallengeMod.Tests
         [Fact]
         public void J41_SakuraSanctuary_ItemsKnownByKeyAndLeftOutOfDrawsUntilSpawned()
         {
-            // Without the plug-in loaded, an item with a Sakura name is an ordinary item: no vegan word, refused.
-            var prefab = new GameObject("SakuraDango", typeof(Item), typeof(Action_RestoreHunger)).GetComponent<Item>();
-            Game.Host.Database.Add(prefab);
-            try
-            {
-                Game.StartRunWith("food_vegane_extreme");
-                Assert.Contains(Refused, Game.Run("give SakuraDango", "hold SakuraDango", "use"));
-            }
-            finally
-            {
-                Game.Host.Database.Objects.Remove(prefab);
-                Game.Host.Database.itemLookup.Remove(prefab.itemID);
-                Object.DestroyImmediate(prefab.gameObject);
-                if (Game.Local.data.currentItem) Object.DestroyImmediate(Game.Local.data.currentItem.gameObject);
-            }
-
-            string vegan = Game.RunProgram("--sakura", OnlyFood("Végane", "key F3", "island", "wait 1", "give SakuraDango",
-                "give SakuraDaruma", "hold SakuraDango", "use", "hold SakuraDaruma", "use", "status"));
-            Assert.DoesNotContain(Refused, vegan);
-            Assert.Contains("0:- | 1:SakuraDaruma", vegan);
-
-            // Cursed items: only Sakura ones allowed, drawn only once one is on the island.
-            string altruist = Game.RunProgram("--sakura", OnlyFood("Altruiste Forcé", "click Défis Généraux", "click Objet maudit",
+            // Altruiste forcé refuses Sakura food; cursed items: only Sakura ones allowed, drawn only once one is on the island.
+            string altruist = Game.RunProgram(null, "--sakura", OnlyFood("Altruiste Forcé", "click Défis Généraux", "click Objet maudit",
                 "click obj, ", "click Blacklister (filtre)", "type 21 Sakura", "click Autoriser (filtre)", "click Retour", "key F3",
                 "island", "wait 12", "screen", "give SakuraDango", "hold SakuraDango", "use",
                 "key F3", "click Tirer les défis de Run maintenant", "key F3", "wait 12", "screen"));

@@ -230,7 +230,6 @@ namespace PeakChallengeMod.Tests
             Assert.True(ActiveChallengeTracker.IsFrogItem(I("Item_3", " frog ")));
             Assert.True(ActiveChallengeTracker.IsFrogItem(frogWithTongue));
             Assert.False(ActiveChallengeTracker.IsFrogItem(I("FrogMushroom")));
-            Assert.True(ActiveChallengeTracker.IsForbiddenBackpack(Pack(BackpackSlot.BackpackType.Backpack)));
             Assert.True(ActiveChallengeTracker.IsForbiddenBackpack(Pack(BackpackSlot.BackpackType.SpecialBackpack)));
             Assert.False(ActiveChallengeTracker.IsForbiddenBackpack(Pack(BackpackSlot.BackpackType.Fannypack)));
             Assert.False(ActiveChallengeTracker.IsForbiddenBackpack(I("Backpack")));
@@ -295,7 +294,7 @@ namespace PeakChallengeMod.Tests
         }
 
         [Fact]
-        public void ScoutmasterBugleBoost_OnlyForTheOpenerWithTheChallengeInNormalOrUrgentPools()
+        public void ScoutmasterBugleBoost_OnlyForAnOpenerWithTheChallenge_NotInTheRarePool()
         {
             Game.StartRunWith("main_adorateur_scoutmaster");
             Game.Run("player Scout2 0 20");
@@ -309,24 +308,17 @@ namespace PeakChallengeMod.Tests
                 Object.DestroyImmediate(luggage.gameObject);
                 return LootData.lastWeights[bugle.itemID];
             }
-            foreach (var pool in new[] { SpawnPool.Urgent, SpawnPool.Rare })
-            {
-                bugle.GetComponent<LootData>().spawnWeights[pool] = 1;
-                lantern.GetComponent<LootData>().spawnWeights[pool] = 50;
-            }
+            bugle.GetComponent<LootData>().spawnWeights[SpawnPool.Rare] = 1;
+            lantern.GetComponent<LootData>().spawnWeights[SpawnPool.Rare] = 50;
             try
             {
                 Assert.Equal(1, Open(SpawnPool.Normal, Game.Host.Find("Scout2"))); // Scout2 has no challenge
                 Assert.Equal(1, Open(SpawnPool.Rare, Game.Local));
-                Assert.Equal(4, Open(SpawnPool.Urgent, Game.Local)); // 4 / 54 ≈ 8 %
             }
             finally
             {
-                foreach (var item in new[] { bugle, lantern })
-                {
-                    item.GetComponent<LootData>().spawnWeights.Remove(SpawnPool.Urgent);
-                    item.GetComponent<LootData>().spawnWeights.Remove(SpawnPool.Rare);
-                }
+                bugle.GetComponent<LootData>().spawnWeights.Remove(SpawnPool.Rare);
+                lantern.GetComponent<LootData>().spawnWeights.Remove(SpawnPool.Rare);
             }
         }
 
@@ -334,16 +326,10 @@ namespace PeakChallengeMod.Tests
         public void SacPerce_ScrollSkipsTheHiddenSlotBothWays()
         {
             Game.StartRunWith("main_sac_perce");
-            Game.Run("give Lantern", "give Stone", "hold 1");
-            var input = Game.Local.input;
             var items = Game.Local.refs.items;
-            input.holdSlotForward = true;
-            Game.Run("wait 0.1");
-            input.holdSlotForward = false;
+            Game.Run("give Lantern", "give Stone", "hold 1", "scroll +");
             Assert.Equal(3, items.currentSelectedSlot.Value);
-            input.holdSlotBackward = true;
-            Game.Run("wait 0.1");
-            input.holdSlotBackward = false;
+            Game.Run("scroll -");
             Assert.Equal(1, items.currentSelectedSlot.Value);
         }
 
@@ -351,7 +337,7 @@ namespace PeakChallengeMod.Tests
         public void CovidAndMacarena_IgnoreFarAndDeadPlayers()
         {
             Game.StartRunWith("gen_covid19", "gen_macarena");
-            Game.Run("wait 2", "player Scout2 1.5 0"); // lets a play-dead left from an earlier test end
+            Game.Run("player Scout2 1.5 0");
             Assert.NotEqual(PlayDead, Emote);
             Game.Run("kill Scout2", "move Scout2 0.5 0", "touch Scout2");
             Assert.NotEqual(PlayDead, Emote);

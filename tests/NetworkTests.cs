@@ -73,13 +73,9 @@ namespace PeakChallengeMod.Tests
         public void J9_RunStart_DrawsForEveryPlayer_ButtonSkipsTheDelay_RefusedInAirport()
         {
             Game.Reset();
-            string solo = Game.Run("island", "wait 1");
-            Assert.DoesNotContain("[Photon]", solo);
-            Assert.Contains("Hors room : application locale des défis de début de run", solo);
-            Assert.Equal(4, Tracker.LocalActiveChallenges.Count); // default: 1 Main permanent + General, Food, RP temporaries
-
-            Game.Reset();
-            string room = Game.Run("player Bob 3 0", "island", "wait 1", "screen");
+            Assert.Contains("Impossible dans l'aéroport", Game.Run("player Bob 3 0", "key F3", "click Tirer les défis de Run maintenant", "screen"));
+            Assert.False(Tracker.IsInActiveRun);
+            string room = Game.Run("island", "wait 1", "screen");
             var payload = JsonConvert.DeserializeObject<NetworkSyncPayload>(Sent(room, 150, "All"));
             Assert.Equal(new[] { 1, 2 }, payload.Players.Select(p => p.ActorNumber));
             Assert.Equal(new[] { 1, 2 }, Tracker.AllPlayerAssignments.Keys.OrderBy(k => k));
@@ -87,14 +83,24 @@ namespace PeakChallengeMod.Tests
             Assert.DoesNotContain("DÉBUT D'ASCENSION", room);
             Assert.Contains("DÉBUT D'ASCENSION", Game.Run("wait 5", "screen"));
 
-            Game.Reset();
-            Assert.Contains("Impossible dans l'aéroport", Game.Run("key F3", "click Tirer les défis de Run maintenant", "screen"));
-            Assert.False(Tracker.IsInActiveRun);
-            Game.Run("island", "wait 1");
             var first = Tracker.LocalActiveChallenges.ToList();
-            string now = Game.Run("click Tirer les défis de Run maintenant", "wait 0.1", "screen");
+            string now = Game.Run("wait 10", "click Tirer les défis de Run maintenant", "wait 0.1", "screen");
             Assert.Contains("DÉBUT D'ASCENSION", now);
             Assert.DoesNotContain(Tracker.LocalActiveChallenges, c => first.Contains(c));
+        }
+
+        [Fact]
+        public void RunStart_SoloAppliesLocally_ANonHostWaitsForTheHostsPayload()
+        {
+            Game.Reset();
+            string solo = Game.Run("island", "wait 1");
+            Assert.DoesNotContain("[Photon]", solo);
+            Assert.Contains("Hors room : application locale des défis de début de run", solo);
+            Assert.Equal(4, Tracker.LocalActiveChallenges.Count); // default: 1 Main permanent + General, Food, RP temporaries
+
+            Game.Reset();
+            Assert.DoesNotContain("[Photon]", Game.Run("player Bob 3 0", "master Bob", "island", "wait 6"));
+            Assert.False(Tracker.IsInActiveRun);
         }
 
         [Fact]
@@ -136,6 +142,12 @@ namespace PeakChallengeMod.Tests
                 Assert.Equal((ChallengeCategory.Main, false), (added.Category, added.IsTemporary));
                 Assert.Contains($"{actor}:{added.ChallengeId}", payload.NewlyAddedChallengeIds);
             }
+
+            // Once the category has nothing left to draw, nothing is sent (nor replayed as a run start).
+            foreach (var c in ChallengeCatalog.Config.Challenges) c.Enabled = false;
+            string none = Game.Run("click Tirer 1 Permanent (Principal)");
+            Assert.DoesNotContain("[Photon]", none);
+            Assert.Contains("Plus aucun défi permanent (Main) à tirer", none);
         }
 
         [Fact]
@@ -172,10 +184,15 @@ namespace PeakChallengeMod.Tests
             var ids = LocalIds;
             Assert.Contains("Défis reçus du joueur #2", Game.Run("recv 2 151", "recv 2 150 " + payload));
             Assert.Equal(ids, LocalIds);
+            // Once Bob is the host, a luggage opened here is told to him.
+            Assert.Contains("\"ActorNumber\":1}", Sent(Game.Run("master Bob", "luggage"), 154, "MasterClient"));
             Game.Run("recv 2 151");
             Assert.Empty(Tracker.LocalActiveChallenges);
+        }
 
-            // Luggage opened by Bob (his client tells the host) and Bob's summon of the Scoutmaster.
+        [Fact]
+        public void ScoutmasterEvents_ALuggageOpenedByAClientBoostsUntilItsSummon()
+        {
             Setup(1, "main_adorateur_scoutmaster");
             ChallengeCatalog.GetById("main_adorateur_scoutmaster").IsUnique = false;
             Game.Run("island", "wait 1");
@@ -201,24 +218,31 @@ namespace PeakChallengeMod.Tests
 
             string drain = Sent(Game.Run("stamina 0.2"), 152, "actors 2");
             Assert.Contains("\"Mode\":0,", drain);
-            Assert.Contains("\"Mode\":1", Sent(Capture(() => Game.Local.AddStamina(0.1f)), 152, "actors 2"));
+            Assert.Contains("\"Mode\":1", Sent(Game.Run("stamina -0.1"), 152, "actors 2"));
             string cold = Sent(Game.Run("affliction Cold 0.1"), 153, "actors 2");
             Assert.Contains($"\"StatusType\":{(int)CharacterAfflictions.STATUSTYPE.Cold},\"Amount\":0.1", cold);
 
             Game.Local.data.currentStamina = 1f;
-            string received = Game.Run("recv 2 152 " + FromTwin(drain));
-            Assert.DoesNotContain("[Photon]", received);
-            Assert.Equal(0.8f, Game.Local.data.currentStamina, 3);
-            Game.Run("wait 0.1");
+            Game.Run("recv 2 152 " + FromTwin(drain), "wait 0.1");
             Assert.Equal(0.8f, Game.Local.data.currentStamina, 3); // no regen within 0.25 s
             Game.Run("wait 0.3");
             Assert.True(Game.Local.data.currentStamina > 0.8f);
-
-            Assert.DoesNotContain("[Photon]", Game.Run("recv 2 153 " + FromTwin(cold)));
+            Game.Run("recv 2 153 " + FromTwin(cold));
             Assert.Equal(0.2f, Game.Status(CharacterAfflictions.STATUSTYPE.Cold), 3);
+        }
+
+        [Fact]
+        public void TwinSync_ReceivedChangesAreNotSentBack_HungerIsNotShared()
+        {
+            Start(1, "gen_jumeau_a_vie");
+            string drain = FromTwin(Sent(Game.Run("stamina 0.2"), 152, "actors 2"));
+            Assert.DoesNotContain("[Photon]", Game.Run("recv 2 152 " + drain));
+            string cold = FromTwin(Sent(Game.Run("affliction Cold 0.1"), 153, "actors 2"));
+            Assert.DoesNotContain("[Photon]", Game.Run("recv 2 153 " + cold));
             float hunger = Game.Status(CharacterAfflictions.STATUSTYPE.Hunger);
-            Game.Run($"recv 2 153 {{\"TargetActor\":1,\"SenderActor\":2,\"StatusType\":{(int)CharacterAfflictions.STATUSTYPE.Hunger},\"Amount\":0.5}}");
-            Assert.True(Game.Status(CharacterAfflictions.STATUSTYPE.Hunger) < hunger + 0.1f); // Hunger is not shared
+            Assert.DoesNotContain("[Photon]", Game.Run("affliction Hunger 0.2"));
+            Game.Run("recv 2 153 " + cold.Replace($"\"StatusType\":{(int)CharacterAfflictions.STATUSTYPE.Cold}", $"\"StatusType\":{(int)CharacterAfflictions.STATUSTYPE.Hunger}"));
+            Assert.Equal(hunger + 0.2f, Game.Status(CharacterAfflictions.STATUSTYPE.Hunger), 2);
         }
 
         [Fact]

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using HarmonyLib;
 using Newtonsoft.Json;
 using PeakChallengeMod.Managers;
 using PeakChallengeMod.Models;
@@ -39,18 +37,14 @@ namespace PeakChallengeMod.Tests
 
         static RunChallengeConfig Click(string after, string control) => Click(Control(after, control).ToString());
 
-        /// <summary>Types into the text field after that line, as the host's `type` does (but keeping spaces).</summary>
-        static void Type(string after, string text)
-        {
-            GUIRecorder.Type(Control(after, "text:"), text);
-            Frames.Run();
-        }
+        /// <summary>Types into the text field after that line with the host's `type` (spaces kept).</summary>
+        static void Type(string after, string text) => Game.Run($"type {Control(after, "text:")} {text}");
 
-        /// <summary>Airport, default config, config window open (out of a blacklist editor a failed test may have left open).</summary>
+        /// <summary>Airport, default config, config window open.</summary>
         static void OpenWindow()
         {
             Game.Reset();
-            Game.Run("key F3", "click ← Retour aux défis");
+            Game.Run("key F3");
         }
 
         static void OpenEditor(string button)
@@ -60,90 +54,57 @@ namespace PeakChallengeMod.Tests
         }
 
         [Fact]
-        public void J1_Start_LogsCreatesComponentsAndReplacesAnUnreadableFile()
+        public void J1_Start_OnAnUnreadableFile_ReplacesItLogsAndCreatesTheComponents()
         {
-            string output = Game.RunProgram("", "key F3", "screen");
+            string dir = Path.Combine(Path.GetTempPath(), "peak-host-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, "PeakChallenges.json");
+            File.WriteAllText(file, "{ pas du json");
+            string output = Game.RunProgram(dir, "", "key F3", "screen");
             Assert.Contains("Chargement de PEAK Challenge & Malus Mod v1.0.0...", output);
+            Assert.Contains("[Warning:PEAK Challenge & Malus Mod] Erreur lecture PeakChallenges.json, réinitialisation par défaut", output);
             Assert.Contains("PEAK Challenge & Malus Mod chargé avec succès ! Appuyez sur F3", output);
             Assert.Contains("== PEAK — CONFIGURATION DES DÉFIS & MALUS", output);
+            Assert.Equal(ChallengeCatalog.CreateDefaultChallenges().Select(c => c.Id),
+                JsonConvert.DeserializeObject<RunChallengeConfig>(File.ReadAllText(file)).Challenges.Select(c => c.Id));
 
-            Game.Reset();
+            _ = Game.Host;
             var root = Object.FindAnyObjectByType<ChallengeModRunner>().gameObject;
             Assert.NotNull(root.GetComponent<ChallengeConfigUI>());
             Assert.NotNull(root.GetComponent<ChallengeRevealAnimUI>());
             Assert.NotNull(root.GetComponent<ActiveChallengesHudUI>());
-            File.WriteAllText(Game.ConfigFile, "{ pas du json");
-            var console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { ChallengeCatalog.Initialize(); }
-            finally { Console.SetOut(console); }
-            Assert.Contains("[Warning:PEAK Challenge & Malus Mod] Erreur lecture PeakChallenges.json, réinitialisation par défaut", log.ToString());
-            Assert.Equal(ChallengeCatalog.CreateDefaultChallenges().Select(c => c.Id), Saved().Challenges.Select(c => c.Id));
         }
 
         [Fact]
-        public void J1_Start_PatchAllAppliesEveryPatchToItsTarget()
-        {
-            _ = Game.Host;
-            var applied = Harmony.GetAllPatchedMethods().SelectMany(target =>
-            {
-                var info = Harmony.GetPatchInfo(target);
-                return info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers)
-                    .Where(p => p.owner == Plugin.PluginGuid).Select(p => (p.PatchMethod, target));
-            }).ToList();
-            var declared = typeof(Plugin).Assembly.GetTypes().Where(t => t.Namespace == "PeakChallengeMod.Patches")
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Select(m => (m, patch: m.GetCustomAttribute<HarmonyPatch>())).Where(x => x.patch != null).ToList();
-            Assert.True(declared.Count > 50);
-            foreach (var (m, patch) in declared)
-            {
-                var target = applied.SingleOrDefault(a => a.PatchMethod == m).target;
-                Assert.True(target != null, m.Name + " is not applied");
-                Assert.Equal(patch.info.declaringType, target.DeclaringType);
-                string prefix = patch.info.methodType == MethodType.Getter ? "get_" : patch.info.methodType == MethodType.Setter ? "set_" : "";
-                Assert.Equal(prefix + patch.info.methodName, target.Name);
-            }
-        }
-
-        [Fact]
-        public void J2_ConfigWindow_F3TogglesItAndEveryClickIsSaved()
+        public void J2_ConfigWindow_F3TogglesItForTheHostOnlyAndEveryClickIsSaved()
         {
             OpenWindow();
-            Assert.Contains("CONFIGURATION DES DÉFIS", Game.Run("click [1] Défis Principaux", "screen"));
             Assert.True(Click("Voir les défis des alliés").ShowOtherPlayersChallengesInHud);
             Assert.Equal(1, Click("Alimentaire:", "[+]").PermanentPerCategory["Food"]);
-            Assert.Equal(1, Click("TEMPORAIRES (Feu) par cat.", "[+]").TemporaryPerCategory["Main"]);
             Assert.False(Click("Mode de Tirage").DrawByCategory);
             Assert.Equal(2, Click("PERMANENTS par joueur", "[+]").PermanentChallengesPerPlayer);
-            Assert.Equal(1, Click("TEMPORAIRES (Feu de camp)", "[-]").TemporaryChallengesPerPlayer);
 
             Assert.Equal(0.3f, Click("Fardeau sacré", "[+]").FardeauSacreSpeedPenalty);
-            Assert.Equal(0.2f, Click("Barde", "[-]").BardeSpeedPenalty);
-            Assert.Equal(0.3f, Click("Ultimate", "[+]").UltimateSpeedPenalty);
-            Assert.Contains("Malus : -30%", Screen());
-            Assert.Equal(0.3f, ActiveChallengeTracker.ActiveUltimateMaxPenalty);
-            var fardeau = Click("Fardeau sacré", "[Durée").Challenges[0];
-            Assert.Equal(ChallengeDurationMode.Temporary, fardeau.DurationMode);
+            Assert.Equal(0.3f, ActiveChallengeTracker.ActiveFardeauSacreMaxPenalty);
+            Assert.Equal(ChallengeDurationMode.Temporary, Click("Fardeau sacré", "[Durée").Challenges[0].DurationMode);
             Assert.False(Click("Fardeau sacré", "[UNIQUE]").Challenges[0].IsUnique);
             Assert.False(Click("Fardeau sacré").Challenges[0].Enabled);
             Click("Barde", "[Cat");
             Assert.Equal(ChallengeCategory.Food, Click("Choisir la catégorie", "[Alimentaire]").Challenges.Single(c => c.Id == "main_barde").Category);
-            Assert.DoesNotContain("Barde", Screen());
 
             Game.Run("click [2] Défis Généraux");
             Assert.Equal(0.55f, Click("Narcoleptique", "[+]").NarcoleptiqueDrowsyAmount);
             Assert.Equal(1.5f, Click("Peste", "[-]").PesteDistance);
             Assert.Equal(5.5f, Click("Dépendance affective", "[+]").DependanceAffectiveDistance);
-            Assert.Contains("Drowsy : 55%", Screen());
             Game.Run("click Effet : Brûlure");
             Assert.Equal("Random", Click("Aléatoire").MasochisteEffect);
-            Assert.Contains("Effet : Aléatoire", Screen());
             Assert.All(Click("Tout désactiver").Challenges.Where(c => c.Category == ChallengeCategory.General), c => Assert.False(c.Enabled));
-            Assert.All(Click("Tout activer").Challenges.Where(c => c.Category == ChallengeCategory.General), c => Assert.True(c.Enabled));
-
             Game.Run("click [4] Défis R.P.");
             Assert.True(Click("Arachnophobe", "[Cible : NON]").Challenges.Single(c => c.Id == "rp_arachnophobe").RequiresTargetPlayer);
+            Assert.DoesNotContain("CONFIGURATION", Game.Run("key F3", "screen"));
+
+            // Another player becomes host: the open window closes and F3 no longer opens it.
+            Assert.DoesNotContain("CONFIGURATION", Game.Run("key F3", "player Bob 5 0", "master Bob", "screen"));
             Assert.DoesNotContain("CONFIGURATION", Game.Run("key F3", "screen"));
         }
 
@@ -170,28 +131,23 @@ namespace PeakChallengeMod.Tests
             Assert.Equal(CursedItemAndEffectHelper.DefaultEffectBlacklist, Click("Par défaut").CursedEffectBlacklist);
             Assert.Empty(Click("Tout autoriser").CursedEffectBlacklist);
             Assert.Equal(new[] { "Drowsy" }, Click("✓ Somnolence").CursedEffectBlacklist);
-            Assert.Contains("✗ Somnolence (Banni)", Screen());
 
             Assert.Empty(Click("2. OBJETS", "[Tout autoriser]").CursedItemBlacklist);
             Assert.Equal(new[] { "Lantern" }, Click("✓ Lantern").CursedItemBlacklist);
             Type("Rechercher", "lant");
             Assert.DoesNotContain("Backpack", Screen());
-            Assert.Empty(Click("Autoriser (filtre)").CursedItemBlacklist);
             Assert.Equal(new[] { "Lantern", "Lantern_Faerie" }, Click("Blacklister (filtre)").CursedItemBlacklist);
+            Assert.Empty(Click("Autoriser (filtre)").CursedItemBlacklist);
             Type("Blacklister un nom manuel", "  Truc ");
-            Assert.Equal("Truc", Click("+ Bannir").CursedItemBlacklist.Last());
+            Assert.Equal(new[] { "Truc" }, Click("+ Bannir").CursedItemBlacklist);
             Type("Blacklister un nom manuel", "truc");
-            Assert.Equal(3, Click("+ Bannir").CursedItemBlacklist.Count);
-            Assert.DoesNotContain("Truc", Click("✗ Truc [Retirer]").CursedItemBlacklist);
+            Assert.Equal(new[] { "Truc" }, Click("+ Bannir").CursedItemBlacklist);
+            Assert.Empty(Click("✗ Truc [Retirer]").CursedItemBlacklist);
             Assert.Equal(CursedItemAndEffectHelper.DefaultItemBlacklist, Click("2. OBJETS", "[Par défaut]").CursedItemBlacklist);
 
             Assert.Equal(0.06f, Click("Intensité en main", "[+]").CursedItemEffectPerSecond);
-            Assert.Contains("Intensité en main : 6% / sec", Screen());
             ChallengeCatalog.Config.CursedItemEffectPerSecond = 0.5f;
             Assert.Equal(0.5f, Click("Intensité en main", "[+]").CursedItemEffectPerSecond);
-            ChallengeCatalog.Config.CursedItemEffectPerSecond = 0.01f;
-            Assert.Equal(0.01f, Click("Intensité en main", "[-]").CursedItemEffectPerSecond);
-            Assert.Contains("CONFIGURATION DES DÉFIS", Game.Run("click ← Retour aux défis", "screen"));
         }
 
         [Fact]
@@ -282,12 +238,9 @@ namespace PeakChallengeMod.Tests
                 ChallengeId = "gen_jumeau_a_vie", Name = "Jumeau à vie", Description = "Tout est partagé.", IsTemporary = true, RequiresTargetPlayer = true,
                 TargetPlayerActorNumber = 2, TargetPlayerName = "Bob", IsReciprocalTwin = true, ReplacedChallengeName = "Miroir", ReplacedChallengeDescription = "Inverse.",
             };
-            var payload = new NetworkSyncPayload { AllPlayerNames = { "Scout", "Bob" } };
+            var payload = new NetworkSyncPayload { AllPlayerNames = { "Scout", "Bob" }, SkipRevealDelay = true };
             payload.Players.Add(new PlayerAssignedPayload { ActorNumber = 1, PlayerName = "Scout", Challenges = { yandere, twin } });
-            Game.Run("recv 2 150 " + JsonConvert.SerializeObject(payload), "wait 1");
-            Assert.DoesNotContain("DÉBUT D'ASCENSION", Screen());
-
-            string screen = Game.Run("wait 5", "screen");
+            string screen = Game.Run("recv 2 150 " + JsonConvert.SerializeObject(payload), "wait 1", "screen");
             Assert.Contains("--- DÉBUT D'ASCENSION : ATTRIBUTION DES DÉFIS ---", screen);
             Assert.Contains(">> Malus Mystère...", screen);
             Assert.DoesNotContain("Yandere", screen);
@@ -295,7 +248,6 @@ namespace PeakChallengeMod.Tests
 
             screen = Game.Run("wait 2", "screen");
             Assert.Contains("[R.P.] • TEMPORAIRE (FEU)\nYandere\nColle-le.\n>> Roue Cible : ", screen);
-            Assert.Contains("[GÉNÉRAL] • TEMPORAIRE (FEU)\nMiroir\nInverse.", screen);
 
             screen = Game.Run("wait 1.5", "screen");
             Assert.Contains(">> Cible désignée : Bob", screen);

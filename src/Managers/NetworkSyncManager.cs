@@ -14,12 +14,12 @@ namespace PeakChallengeMod.Managers
     public static class NetworkSyncManager
     {
         // Un code d'événement par type de message (< 200, les codes au-dessus sont réservés à Photon).
-        public const byte EVT_SYNC_PAYLOAD = 150;
-        public const byte EVT_CLEAR_ALL = 151;
-        public const byte EVT_TWIN_STAMINA = 152;
-        public const byte EVT_TWIN_STATUS = 153;
-        public const byte EVT_LUGGAGE_OPENED = 154;
-        public const byte EVT_SCOUTMASTER_SUMMONED = 155;
+        private const byte EVT_SYNC_PAYLOAD = 150;
+        private const byte EVT_CLEAR_ALL = 151;
+        private const byte EVT_TWIN_STAMINA = 152;
+        private const byte EVT_TWIN_STATUS = 153;
+        private const byte EVT_LUGGAGE_OPENED = 154;
+        private const byte EVT_SCOUTMASTER_SUMMONED = 155;
 
         private class TwinStaminaMessage
         {
@@ -97,8 +97,14 @@ namespace PeakChallengeMod.Managers
         public static void BroadcastSingleCategoryChallenges(ChallengeCategory category, bool asTemporary)
         {
             if (!CanSendAssignments()) return;
-            SendPayload(ChallengeAssigner.GenerateSingleCategoryPayload(category, asTemporary, ActiveChallengeTracker.AllPlayerAssignments),
-                $"1 défi {(asTemporary ? "temporaire" : "permanent")} ({category})");
+            string kind = $"défi {(asTemporary ? "temporaire" : "permanent")} ({category})";
+            NetworkSyncPayload payload = ChallengeAssigner.GenerateSingleCategoryPayload(category, asTemporary, ActiveChallengeTracker.AllPlayerAssignments);
+            if (payload != null && payload.NewlyAddedChallengeIds.Count == 0)
+            {
+                Plugin.Log.LogWarning($"[Réseau] Plus aucun {kind} à tirer : rien n'est envoyé.");
+                return;
+            }
+            SendPayload(payload, "1 " + kind);
         }
 
         private static void SendPayload(NetworkSyncPayload payload, string label)

@@ -10,7 +10,7 @@ namespace PeakChallengeMod.Managers
     /// </summary>
     public static class SakuraSanctuaryCompat
     {
-        public const string SakuraSanctuaryGuid = "mirts.SakuraSanctuary";
+        private const string SakuraSanctuaryGuid = "mirts.SakuraSanctuary";
         private const string SakuraKeyPrefix = "Sakura";
 
         /// <summary>Clés des aliments et boissons Sakura que FoodItemHelper classe.</summary>
