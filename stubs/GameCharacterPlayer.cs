@@ -4,7 +4,7 @@ using UnityEngine;
 
 // Slots hold the item objects themselves, kept inactive while stowed. AddItem must stay Player's member 16
 // (fields, properties and methods in order) so that AddToSlot compiles to <AddItem>g__AddToSlot|16_0, the name the
-// plug-in patches: adding or removing a member above AddItem breaks that patch. The three padding fields below
+// plug-in patches: adding or removing a member above AddItem breaks that patch. The four padding fields below
 // are there for that alone.
 public class Player : MonoBehaviour
 {
@@ -15,13 +15,11 @@ public class Player : MonoBehaviour
     public ItemSlot tempFullSlot;
     public BackpackSlot backpackSlot;
     public Character character;
-    public PhotonView view;
-    private int padding1, padding2, padding3;
+    private int padding1, padding2, padding3, padding4;
 
     private void Awake()
     {
         character = GetComponent<Character>();
-        view = GetComponent<PhotonView>();
         itemSlots = new ItemSlot[3];
         for (byte i = 0; i < itemSlots.Length; i++) itemSlots[i] = new ItemSlot();
         tempFullSlot = new ItemSlot();
