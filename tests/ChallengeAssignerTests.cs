@@ -118,6 +118,17 @@ namespace PeakChallengeMod.Tests
             Assert.Equal(new[] { "gen_narcoleptique", "gen_jumeau_a_vie" }, Ids(delta.Players[0]));
             Assert.Equal(new[] { "gen_tdah", "gen_jumeau_a_vie" }, Ids(delta.Players[1])); // the newly drawn Narcoleptique made way
             Assert.Equal(new[] { "1:gen_jumeau_a_vie", "2:gen_jumeau_a_vie" }, delta.NewlyAddedChallengeIds.OrderBy(k => k));
+
+            // A second twin aimed at a player already paired leaves that pair as it is.
+            NetworkTests.Setup(2, "gen_tdah");
+            current = new Dictionary<int, List<AssignedChallenge>>
+            {
+                [1] = new List<AssignedChallenge> { A("gen_jumeau_a_vie", false, 3) },
+                [2] = new List<AssignedChallenge> { A("gen_jumeau_a_vie", false, 3) },
+            };
+            var pairs = ChallengeAssigner.GenerateSingleCategoryPayload(ChallengeCategory.General, true, current).Players
+                .Select(p => p.Challenges.Single(c => c.ChallengeId == "gen_jumeau_a_vie").TargetPlayerActorNumber);
+            Assert.Equal(new[] { 3, 3, 1 }, pairs);
         }
 
         [Fact]
@@ -138,6 +149,10 @@ namespace PeakChallengeMod.Tests
             Tracker.ApplyNetworkSyncPayload(Payload(false, A("gen_regle_zero", false, 2)));
             Tracker.LocalActiveChallenges[0].IsCompleted = true;
             var refresh = Payload(true, A("gen_regle_zero", false, 2));
+            Tracker.ApplyNetworkSyncPayload(refresh);
+            Assert.True(refresh.Players[0].Challenges[0].IsCompleted && !refresh.Players[0].Challenges[0].RewardClaimed); // the reward is still owed
+            Tracker.LocalActiveChallenges[0].RewardClaimed = true;
+            refresh = Payload(true, A("gen_regle_zero", false, 2));
             Tracker.ApplyNetworkSyncPayload(refresh);
             Assert.True(refresh.Players[0].Challenges[0].IsCompleted && refresh.Players[0].Challenges[0].RewardClaimed);
             var temporary = Payload(true, A("gen_regle_zero", true, 2));

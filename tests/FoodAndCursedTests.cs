@@ -130,9 +130,11 @@ namespace PeakChallengeMod.Tests
         [Fact]
         public void SweetsMeatHealingAndPuriste()
         {
-            Expect(IsSweetOrDrink, (Make("MCFood_cookie"), true), (Make("Candy Bar"), true), (Make("Rock"), false));
+            Expect(IsSweetOrDrink, (Make("MCFood_cookie"), true), (Make("Candy Bar"), true), (Make("Iced Tea"), true), (Make("Steak"), false), (Make("Rock"), false));
             Expect(IsMeatFood,
                 (Make("Pebble", ItemTags.Meat), true),
+                (Make("Ham"), true),
+                (Make("Champignon"), false),
                 (Make("MCFood_rabbit_stew"), true),
                 (Make("Frog Legs"), true),
                 (Make("Berry"), false));

@@ -1,5 +1,6 @@
 using System.Linq;
 using PeakChallengeMod.Managers;
+using PeakChallengeMod.Models;
 using UnityEngine;
 using Xunit;
 using STATUS = CharacterAfflictions.STATUSTYPE;
@@ -166,10 +167,13 @@ namespace PeakChallengeMod.Tests
         public void J26_RegleZero_TargetDeathCompletesAndGivesReward()
         {
             Game.StartRunWith("gen_regle_zero");
+            ChallengeCatalog.GetById("gen_regle_zero").DurationMode = ChallengeDurationMode.Permanent; // kept at the campfire
             Redraw("player Scout2 5 0");
             Assert.Null(Held);
-            Game.Run("kill Scout2", "wait 1");
+            Game.Run("climb on", "kill Scout2", "wait 1", "campfire", "wait 1");
             Assert.True(ActiveChallengeTracker.GetAssignedChallenge("gen_regle_zero").IsCompleted);
+            Assert.Null(Held); // not while climbing, but the reward is still owed after the campfire
+            Game.Run("climb off", "wait 1");
             Assert.Contains(Held, new[] { "AntiZooka", "Lantern_Faerie", "PandorasBox", "BookOfBones", "Cure-All" });
         }
 

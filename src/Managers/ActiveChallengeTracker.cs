@@ -639,15 +639,17 @@ namespace PeakChallengeMod.Managers
 
             // Rule Zero completions already known here are remembered before the caches are
             // replaced. A refresh or delta payload that still marks them incomplete therefore
-            // cannot grant the reward a second time.
+            // cannot grant the reward a second time, and a reward still pending stays pending.
             HashSet<int> regleZeroCompletedTargets = new HashSet<int>();
+            HashSet<int> regleZeroPendingRewardTargets = new HashSet<int>();
             if (payload.IsCampfireRefresh || hasDeltas)
             {
                 foreach (var ac in LocalActiveChallenges)
                 {
-                    if (ac != null && !ac.IsTemporary && ac.ChallengeId == "gen_regle_zero" && ac.IsCompleted)
+                    if (ac != null && ac.ChallengeId == "gen_regle_zero" && ac.IsCompleted)
                     {
-                        regleZeroCompletedTargets.Add(ac.TargetPlayerActorNumber);
+                        if (!ac.IsTemporary) regleZeroCompletedTargets.Add(ac.TargetPlayerActorNumber);
+                        if (!ac.RewardClaimed) regleZeroPendingRewardTargets.Add(ac.TargetPlayerActorNumber);
                     }
                 }
             }
@@ -670,19 +672,21 @@ namespace PeakChallengeMod.Managers
                     {
                         if (ac != null)
                         {
+                            bool rewardPending = ac.ChallengeId == "gen_regle_zero" && regleZeroPendingRewardTargets.Contains(ac.TargetPlayerActorNumber);
                             if (ac.IsCompleted)
                             {
                                 // Anything that arrives already completed is treated as rewarded,
-                                // so Update never spawns a reward for it on this client.
-                                ac.RewardClaimed = true;
+                                // so Update never spawns a reward for it on this client, unless
+                                // its reward was still pending here.
+                                ac.RewardClaimed = !rewardPending;
                             }
                             else if (!ac.IsTemporary && ac.ChallengeId == "gen_regle_zero" && regleZeroCompletedTargets.Contains(ac.TargetPlayerActorNumber))
                             {
                                 // Matched by target actor. A non-temporary Rule Zero on a target
-                                // that was completed before this payload stays completed and
-                                // rewarded.
+                                // that was completed before this payload stays completed, and
+                                // rewarded unless its reward was still pending.
                                 ac.IsCompleted = true;
-                                ac.RewardClaimed = true;
+                                ac.RewardClaimed = !rewardPending;
                             }
                         }
                     }

@@ -168,8 +168,9 @@ namespace PeakChallengeMod.Managers
 
             // Uniques déjà pris : défis permanents avec IsUnique = true.
             var usedUniqueIds = new HashSet<string>();
-            // Only the main id of kept permanents is counted. Temporary challenges from the
-            // previous stage are being dropped, so their uniques can be drawn again.
+            // The main id and bonus sub-challenge of kept permanents are counted. Temporary
+            // challenges from the previous stage are being dropped, so their uniques can be drawn
+            // again.
             foreach (var kvp in currentAssignments)
             {
                 foreach (var a in kvp.Value)
@@ -178,6 +179,8 @@ namespace PeakChallengeMod.Managers
                     {
                         var def = ChallengeCatalog.GetById(a.ChallengeId);
                         if (def != null && def.IsUnique) usedUniqueIds.Add(def.Id);
+                        var bonusDef = ChallengeCatalog.GetById(a.BonusSubChallengeId);
+                        if (bonusDef != null && bonusDef.IsUnique) usedUniqueIds.Add(bonusDef.Id);
                     }
                 }
             }
@@ -523,7 +526,8 @@ namespace PeakChallengeMod.Managers
                     continue;
                 }
 
-                if (adjustedPlayers.Contains(player.ActorNumber))
+                // A target already paired in this pass keeps its pair.
+                if (adjustedPlayers.Contains(player.ActorNumber) || adjustedPlayers.Contains(targetActor))
                 {
                     continue;
                 }

@@ -530,9 +530,11 @@ public static class FoodItemHelper
             }
         }
 
-        return ActiveChallengeTracker.ItemNameContains(
+        // "tea" is also found inside "steak" and "steamie", so it counts only without them.
+        return (ActiveChallengeTracker.ItemNameContains(item, "tea") && !ActiveChallengeTracker.ItemNameContains(item, "steak", "steam")) ||
+            ActiveChallengeTracker.ItemNameContains(
             item,
-            "soda", "drink", "energy", "juice", "milk", "tea", "coffee", "potion", "elixir",
+            "soda", "drink", "energy", "juice", "milk", "coffee", "potion", "elixir",
             "sprucebeer", "spruce beer", "bière d'épinette", "lollipop", "ice lolly", "icecream", "gobstopper", "gob_stopper", "gob stopper",
             "candy", "sugar", "sweet", "honey", "miel", "marshmallow", "guimauve", "chocolate",
             "cookie", "cake", "pie", "donut", "syrup", "bar", "bigjoe", "big joe", "gros joe",
@@ -586,11 +588,13 @@ public static class FoodItemHelper
             }
         }
 
-        return ActiveChallengeTracker.ItemNameContains(
+        // "ham" is also found inside "champignon", so it counts only without it.
+        return (ActiveChallengeTracker.ItemNameContains(item, "ham") && !ActiveChallengeTracker.ItemNameContains(item, "champignon")) ||
+            ActiveChallengeTracker.ItemNameContains(
             item,
             "meat", "viande", "bird", "chicken", "drumstick", "chickenleg", "turkey", "duck",
             "hotdog", "hot-dog", "glizzy", "steamie", "alldressed", "all-dressed", "sausage",
-            "tourtiere", "tourtière", "steak", "flesh", "bacon", "ham", "pork", "porkchop",
+            "tourtiere", "tourtière", "steak", "flesh", "bacon", "pork", "porkchop",
             "beef", "mutton", "rabbit", "cod", "salmon", "pufferfish", "tropical_fish",
             "crab", "frog", "scorpion", "bug", "worm", "spider_eye", "spider eye");
     }
