@@ -982,7 +982,7 @@ namespace PeakChallengeMod.Managers
 
             float dt = Time.deltaTime;
 
-            // 1. Gestion vitesse du Sac de cailloux (Fardeau sacre) & Timer de boost
+            // Gestion vitesse du Sac de cailloux (Fardeau sacre) & Timer de boost
             if (HasChallenge("main_fardeau_sacre"))
             {
                 // The 15 s boost counts down only while the challenge is active; losing the
@@ -1010,7 +1010,7 @@ namespace PeakChallengeMod.Managers
                 _bingBongSpeedBoostTimer = 0f;
             }
 
-            // 1.5. Gestion vitesse de la Corne de brume (Barde) & Timer de boost
+            // Gestion vitesse de la Corne de brume (Barde) & Timer de boost
             if (HasChallenge("main_barde"))
             {
                 if (_bugleSpeedBoostTimer > 0f)
@@ -1033,7 +1033,7 @@ namespace PeakChallengeMod.Managers
                 _bugleSpeedBoostTimer = 0f;
             }
 
-            // 2. Gestion vitesse du Coco Nut (Ultimate) avec période de grâce de 10s
+            // Gestion vitesse du Coco Nut (Ultimate) avec période de grâce de 10s
             if (HasChallenge("main_ultimate"))
             {
                 if (PlayerHasUltimateItem() || ActiveUltimateMaxPenalty <= 0.001f)
@@ -1063,10 +1063,10 @@ namespace PeakChallengeMod.Managers
                 MissingUltimatePenalty = 0f;
             }
 
-            // 3. Mal au dos : Bloquer les Backpacks
+            // Mal au dos : Bloquer les Backpacks
             if (HasChallenge("main_mal_au_dos") && Player.localPlayer != null)
             {
-                // 3.1 Verifier equipement actif
+                // Verifier equipement actif
                 BackpackSlot bpSlot = Player.localPlayer.GetBackpackSlot();
                 if (bpSlot != null && !bpSlot.IsEmpty())
                 {
@@ -1089,7 +1089,7 @@ namespace PeakChallengeMod.Managers
                     }
                 }
 
-                // 3.2 Verifier sac en main (data.currentItem)
+                // Verifier sac en main (data.currentItem)
                 Backpack activeBp = localChar.data?.currentItem as Backpack;
                 if (activeBp != null && IsForbiddenBackpack(activeBp))
                 {
@@ -1105,7 +1105,7 @@ namespace PeakChallengeMod.Managers
                     }
                 }
 
-                // 3.3 Verifier tous les emplacements d'inventaire (itemSlots) :
+                // Verifier tous les emplacements d'inventaire (itemSlots) :
                 if (Player.localPlayer.itemSlots != null)
                 {
                     if (localChar.refs?.items != null && DropItemFromSlotMethod != null)
@@ -1131,7 +1131,7 @@ namespace PeakChallengeMod.Managers
                     }
                 }
 
-                // 3.4 Verifier tempFullSlot (objet temporaire en main)
+                // Verifier tempFullSlot (objet temporaire en main)
                 ItemSlot fullSlot = Player.localPlayer.tempFullSlot;
                 if (fullSlot != null && !fullSlot.IsEmpty())
                 {
@@ -1153,7 +1153,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 3.5 Sac percé : Bloquer le dernier emplacement d'objet
+            // Sac percé : Bloquer le dernier emplacement d'objet
             if (HasChallenge("main_sac_perce") && Player.localPlayer != null && Player.localPlayer.itemSlots != null)
             {
                 ItemSlot[] slots = Player.localPlayer.itemSlots;
@@ -1177,7 +1177,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 4. Narcoleptique (Somnolence aléatoire)
+            // Narcoleptique (Somnolence aléatoire)
             if (HasChallenge("gen_narcoleptique"))
             {
                 _narcoleptiqueTimer += dt;
@@ -1190,7 +1190,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 5. Yamakasi (BackFlip animé toutes les 2 min)
+            // Yamakasi (BackFlip animé toutes les 2 min)
             if (HasChallenge("gen_yamakasi"))
             {
                 _yamakasiTimer += dt;
@@ -1203,7 +1203,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 7. Covid 19
+            // Covid 19
             if (_covidCooldown > 0f)
             {
                 _covidCooldown -= dt;
@@ -1227,7 +1227,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 8. Macarena Emote Cooldown
+            // Macarena Emote Cooldown
             if (_macarenaEmoteCooldown > 0f)
             {
                 _macarenaEmoteCooldown -= dt;
@@ -1318,7 +1318,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 9. Pickpocket automatique (toutes les 60-120s · portée 2m · +1s par cible)
+            // Pickpocket automatique (toutes les 60-120s · portée 2m · +1s par cible)
             if (HasChallenge("gen_pickpocket"))
             {
                 if (PickpocketTimer < PickpocketCurrentCooldown)
@@ -1333,7 +1333,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 10. Sacrificiel (Annulation automatique si la cible meurt)
+            // Sacrificiel (Annulation automatique si la cible meurt)
             AssignedChallenge sacrifice = GetAssignedChallenge("gen_sacrificiel");
             if (sacrifice != null && !sacrifice.IsCancelled && sacrifice.TargetPlayerActorNumber > 0)
             {
@@ -1346,7 +1346,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 13. Règle Zéro — Donner la récompense au joueur dès que la cible est morte
+            // Règle Zéro — Donner la récompense au joueur dès que la cible est morte
             AssignedChallenge regleZero = GetAssignedChallenge("gen_regle_zero");
             if (regleZero != null && regleZero.IsCompleted && !regleZero.RewardClaimed)
             {
@@ -1359,7 +1359,7 @@ namespace PeakChallengeMod.Managers
                 }
             }
 
-            // 11. TDAH (Somnolence si immobile > 2s)
+            // TDAH (Somnolence si immobile > 2s)
             if (HasChallenge("gen_tdah"))
             {
                 // "Still" means moving less than 0.03 m per frame at 60 fps (1.8 m/s), scaled by
@@ -1442,7 +1442,7 @@ namespace PeakChallengeMod.Managers
                     VertigeIntensity = Mathf.MoveTowards(VertigeIntensity, 0f, dt * 4f);
                 }
 
-                // 14. Auto-Consommation ciblée — Estomac sur Pattes et Augustus Gloups
+                // Auto-Consommation ciblée — Estomac sur Pattes et Augustus Gloups
                 if (_autoConsumeCooldown > 0f)
                 {
                     _autoConsumeCooldown -= dt;

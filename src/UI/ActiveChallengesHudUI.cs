@@ -106,13 +106,13 @@ namespace PeakChallengeMod.UI
 
             EnsureStyles();
 
-            // --- 1. Pickpocket Prompt Indicator ---
+            // --- Pickpocket Prompt Indicator ---
             if (ActiveChallengeTracker.ShowPickpocketIndicator)
             {
                 DrawPickpocketIndicator(localChar);
             }
 
-            // --- 2. Yamakasi Countdown & Alert ---
+            // --- Yamakasi Countdown & Alert ---
             float yamakasiCountdown = ActiveChallengeTracker.YamakasiRemainingSeconds;
             // The countdown shows only in the last 10 seconds. CeilToInt turns 9.2 into 10 and 0.4
             // into 1, so "0s" is never shown.
@@ -131,7 +131,7 @@ namespace PeakChallengeMod.UI
                 GUI.color = oldYamakasiColor;
             }
 
-            // --- 3. Item Cost Alerts & Malus ---
+            // --- Item Cost Alerts & Malus ---
             float tailMalusY = Screen.height - 150f;
             float maxItemMalus = Mathf.Max(ActiveChallengeTracker.MissingBingBongPenalty, Mathf.Max(ActiveChallengeTracker.MissingBuglePenalty, ActiveChallengeTracker.MissingUltimatePenalty));
             // Penalties are fractions: 0.25 shows "-25%". Values at or below 0.01 show no alert.
@@ -153,7 +153,7 @@ namespace PeakChallengeMod.UI
                 tailMalusY -= 60f;
             }
 
-            // --- 4. Cursed Item Held Alert ---
+            // --- Cursed Item Held Alert ---
             if (ActiveChallengeTracker.IsHoldingCursedItem)
             {
                 float pulse = 0.75f + 0.25f * Mathf.Sin(Time.time * 9f);
@@ -168,7 +168,7 @@ namespace PeakChallengeMod.UI
                 tailMalusY -= 60f;
             }
 
-            // --- 4.5 Passive Poison Malus Alert ---
+            // --- Passive Poison Malus Alert ---
             if (ActiveChallengeTracker.IsNearPlaguePlayer)
             {
                 float pulse = 0.75f + 0.25f * Mathf.Sin(Time.time * 9f);
@@ -186,7 +186,7 @@ namespace PeakChallengeMod.UI
                 tailMalusY -= 60f;
             }
 
-            // --- 4.75 Dependance Affective Alone Alert ---
+            // --- Dependance Affective Alone Alert ---
             if (ActiveChallengeTracker.IsDependanceAffectiveAlone)
             {
                 float pulse = 0.75f + 0.25f * Mathf.Sin(Time.time * 9f);
