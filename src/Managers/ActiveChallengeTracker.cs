@@ -460,11 +460,11 @@ namespace PeakChallengeMod.Managers
                 // Fallback: the nearest standing, non-bot player within 4.5 m of the luggage is
                 // taken as the opener.
                 float bestDist = 4.5f;
-                Vector3 lPos = luggage.transform.position;
+                Vector3 luggagePos = luggage.transform.position;
                 foreach (var c in Character.AllCharacters)
                 {
                     if (c == null || c.isBot || c.inAirport || IsCharacterDeadOrDown(c)) continue;
-                    float d = Vector3.Distance(c.Center, lPos);
+                    float d = Vector3.Distance(c.Center, luggagePos);
                     if (d < bestDist)
                     {
                         bestDist = d;
@@ -479,10 +479,10 @@ namespace PeakChallengeMod.Managers
                         return GetLocalActorNumber();
                     }
 
-                    var bView = bestOpener.refs?.view ?? bestOpener.data?.photonView;
-                    if (bView != null && bView.Owner != null)
+                    var openerView = bestOpener.refs?.view ?? bestOpener.data?.photonView;
+                    if (openerView != null && openerView.Owner != null)
                     {
-                        return bView.Owner.ActorNumber;
+                        return openerView.Owner.ActorNumber;
                     }
                 }
             }
@@ -920,7 +920,7 @@ namespace PeakChallengeMod.Managers
             return 1;
         }
 
-        /// <summary>Boucle principale (appelée toutes les frames par ChallengeManager.Update).</summary>
+        /// <summary>Boucle principale (appelée toutes les frames par ChallengeModRunner.Update).</summary>
         public static void Update()
         {
             Character localChar = Character.localCharacter;
@@ -1278,8 +1278,7 @@ namespace PeakChallengeMod.Managers
                     bool emoting = false;
                     if (AnimationsEmotingField != null)
                     {
-                        var val = AnimationsEmotingField.GetValue(macAnim);
-                        if (val is bool b2) emoting = b2;
+                        if (AnimationsEmotingField.GetValue(macAnim) is bool isEmoting) emoting = isEmoting;
                     }
 
                     // The dance is re-sent in three cases: on the first frame of being watched,
@@ -1302,8 +1301,7 @@ namespace PeakChallengeMod.Managers
                 if (macAnim != null && AnimationsEmotingField != null && AnimationsSinceEmoteStartField != null)
                 {
                     bool emoting = false;
-                    var val = AnimationsEmotingField.GetValue(macAnim);
-                    if (val is bool b2) emoting = b2;
+                    if (AnimationsEmotingField.GetValue(macAnim) is bool isEmoting) emoting = isEmoting;
 
                     if (emoting)
                     {
@@ -1391,7 +1389,7 @@ namespace PeakChallengeMod.Managers
             // Jumeaux à vie (Twin synchronization)
             // =========================================================
             {
-                if (TryGetActiveTwin(out int twinActor, out Character twinChar) && localChar.data != null)
+                if (TryGetActiveTwin(out int twinActor, out _) && localChar.data != null)
                 {
                     // Flush les accumulateurs périodiquement
                     float now = Time.time;
@@ -1451,12 +1449,12 @@ namespace PeakChallengeMod.Managers
                 if (_autoConsumeCooldown <= 0f && localChar.data != null)
                 {
                     var currentItem = localChar.data.currentItem;
-                    bool hasGluto = HasChallenge("food_estomac_sur_pattes");
+                    bool hasEstomacSurPattes = HasChallenge("food_estomac_sur_pattes");
                     bool hasAugustus = HasChallenge("food_augustus_gloups");
 
                     if (currentItem != null)
                     {
-                        if ((hasGluto && FoodItemHelper.IsFoodOrDrink(currentItem)) ||
+                        if ((hasEstomacSurPattes && FoodItemHelper.IsFoodOrDrink(currentItem)) ||
                             (hasAugustus && FoodItemHelper.IsSweetOrDrink(currentItem)))
                         {
                             // Forced consumption happens at most once every 0.8 s.
@@ -1466,17 +1464,17 @@ namespace PeakChallengeMod.Managers
                     }
 
                     // Objet visé au sol (Estomac sur Pattes uniquement)
-                    if (hasGluto)
+                    if (hasEstomacSurPattes)
                     {
                         if (GUIManager.instance != null && CurrentInteractableProp != null)
                         {
-                            if (CurrentInteractableProp.GetValue(GUIManager.instance) is Item interstellarItem &&
-                                FoodItemHelper.IsFoodOrDrink(interstellarItem))
+                            if (CurrentInteractableProp.GetValue(GUIManager.instance) is Item aimedItem &&
+                                FoodItemHelper.IsFoodOrDrink(aimedItem))
                             {
                                 // Interacting with the food being aimed at shares the same 0.8 s
                                 // cooldown as eating the held item.
                                 _autoConsumeCooldown = 0.8f;
-                                interstellarItem.Interact(localChar);
+                                aimedItem.Interact(localChar);
                             }
                         }
                     }
@@ -1490,7 +1488,7 @@ namespace PeakChallengeMod.Managers
             if (HasChallenge("gen_objet_maudit") && localChar.data != null && localChar.data.currentItem != null)
             {
                 Item currentItem = localChar.data.currentItem;
-                string cursedItemPrefabName = null;
+                string cursedEffectId = null;
 
                 for (int i = 0; i < LocalActiveChallenges.Count; i++)
                 {
@@ -1504,17 +1502,17 @@ namespace PeakChallengeMod.Managers
                             ActiveCursedItemName = !string.IsNullOrEmpty(ac.CursedItemName) ? ac.CursedItemName : ac.CursedItemId;
                             ActiveCursedEffectName = !string.IsNullOrEmpty(ac.AssignedEffectName) ? ac.AssignedEffectName : CursedItemAndEffectHelper.GetEffectDisplayName(ac.AssignedEffectId);
                             // With no assigned effect id, the effect is "Hot".
-                            cursedItemPrefabName = !string.IsNullOrEmpty(ac.AssignedEffectId) ? ac.AssignedEffectId : "Hot";
+                            cursedEffectId = !string.IsNullOrEmpty(ac.AssignedEffectId) ? ac.AssignedEffectId : "Hot";
                             break;
                         }
                     }
                 }
 
-                if (IsHoldingCursedItem && !string.IsNullOrEmpty(cursedItemPrefabName))
+                if (IsHoldingCursedItem && !string.IsNullOrEmpty(cursedEffectId))
                 {
                     // The configured rate is floored at 0.01 per second.
-                    float eps = Mathf.Max(0.01f, ChallengeCatalog.Config.CursedItemEffectPerSecond);
-                    _cursedItemEffectAccumulator += eps * dt;
+                    float effectPerSecond = Mathf.Max(0.01f, ChallengeCatalog.Config.CursedItemEffectPerSecond);
+                    _cursedItemEffectAccumulator += effectPerSecond * dt;
                     const float effectBatchSize = 0.025f;
 
                     // The effect is applied in fixed 0.025 batches, and the remainder carries
@@ -1522,7 +1520,7 @@ namespace PeakChallengeMod.Managers
                     while (_cursedItemEffectAccumulator >= effectBatchSize)
                     {
                         _cursedItemEffectAccumulator -= effectBatchSize;
-                        CursedItemAndEffectHelper.ApplyStatusEffect(localChar, cursedItemPrefabName, effectBatchSize);
+                        CursedItemAndEffectHelper.ApplyStatusEffect(localChar, cursedEffectId, effectBatchSize);
                     }
                 }
                 else
@@ -1710,7 +1708,7 @@ namespace PeakChallengeMod.Managers
 
                         // A "Random" setting picks a new effect from GetMasochisteEffectChoices on
                         // every heal.
-                        if (string.Equals(powerEffectId, "Random", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(powerEffectId, CursedItemAndEffectHelper.RANDOM_EFFECT_ID, StringComparison.OrdinalIgnoreCase))
                         {
                             var choices = CursedItemAndEffectHelper.GetMasochisteEffectChoices();
                             int randIdx = UnityEngine.Random.Range(0, choices.Count);
@@ -1729,10 +1727,10 @@ namespace PeakChallengeMod.Managers
         }
 
         /// <summary>Résout le PhotonActorNumber du jumeau actif pour le joueur local. Retourne false si inactif.</summary>
-        public static bool TryGetActiveTwin(out int twinActor, out Character targetChar)
+        public static bool TryGetActiveTwin(out int twinActor, out Character twinChar)
         {
             twinActor = -1;
-            targetChar = null;
+            twinChar = null;
             if (!IsInActiveRun) return false;
 
             Character localChar = Character.localCharacter;
@@ -1745,10 +1743,10 @@ namespace PeakChallengeMod.Managers
             if (ac.TargetPlayerActorNumber == localActor) return false; // anti auto-fusion
 
             twinActor = ac.TargetPlayerActorNumber;
-            targetChar = FindCharacterByActorNumber(twinActor);
+            twinChar = FindCharacterByActorNumber(twinActor);
             // A twin whose character cannot be found still counts as active. Only a twin that is
             // found and is dead or down turns sync off.
-            if (targetChar != null && IsCharacterDeadOrDown(targetChar)) return false; // jumeau mort → sync désactivée
+            if (twinChar != null && IsCharacterDeadOrDown(twinChar)) return false; // jumeau mort → sync désactivée
 
             return true;
         }
@@ -1897,7 +1895,7 @@ namespace PeakChallengeMod.Managers
         // =========================================================
 
         /// <summary>Applique un drain/gain de stamina répliqué depuis le jumeau (guard anti-boucle).</summary>
-        public static void ReceiveTwinStamina(int senderActor, byte mode, float v1, float v2, float remoteCurStam, float remoteExtraStam)
+        public static void ReceiveTwinStamina(int senderActor, byte mode, float regularAmount, float extraAmount, float remoteCurStam, float remoteExtraStam)
         {
             // Only packets from the currently assigned twin are applied.
             if (!TryGetActiveTwin(out int twinActor, out _) || senderActor != twinActor) return;
@@ -1916,17 +1914,17 @@ namespace PeakChallengeMod.Managers
                     localChar.data.sinceUseStamina = 0f; // reset cooldown regen vanilla
 
                     // Miroir régulier
-                    if (v1 > 0f)
+                    if (regularAmount > 0f)
                     {
                         // Mirrors the drain but never lets local regular stamina go above the
                         // twin's reported value. Example: local 0.8, drain 0.1, twin at 0.6 gives
                         // min(0.7, 0.6) = 0.6.
-                        float subtract = Mathf.Max(0f, localChar.data.currentStamina - v1);
-                        localChar.data.currentStamina = Mathf.Min(subtract, Mathf.Max(0f, remoteCurStam));
+                        float regularAfterDrain = Mathf.Max(0f, localChar.data.currentStamina - regularAmount);
+                        localChar.data.currentStamina = Mathf.Min(regularAfterDrain, Mathf.Max(0f, remoteCurStam));
                     }
 
                     // Miroir extra (brûlure burnin)
-                    if (v2 > 0f)
+                    if (extraAmount > 0f)
                     {
                         // When the twin's regular stamina is empty, local regular stamina is
                         // zeroed as well. The extra bar is then mirrored the same way as the
@@ -1935,8 +1933,8 @@ namespace PeakChallengeMod.Managers
                         {
                             localChar.data.currentStamina = 0f; // reflect burnin condition
                         }
-                        float subtractExtra = Mathf.Max(0f, localChar.data.extraStamina - v2);
-                        localChar.data.extraStamina = Mathf.Min(subtractExtra, Mathf.Max(0f, remoteExtraStam));
+                        float extraAfterDrain = Mathf.Max(0f, localChar.data.extraStamina - extraAmount);
+                        localChar.data.extraStamina = Mathf.Min(extraAfterDrain, Mathf.Max(0f, remoteExtraStam));
                     }
 
                     // Clamping runs only after both bars have been mirrored.
@@ -1946,8 +1944,8 @@ namespace PeakChallengeMod.Managers
                 else if (mode == TWIN_STAM_MODE_GAIN)
                 {
                     // Gain répliqué
-                    if (v1 > 0f) localChar.AddStamina(v1);
-                    if (v2 > 0f) localChar.AddExtraStamina(v2);
+                    if (regularAmount > 0f) localChar.AddStamina(regularAmount);
+                    if (extraAmount > 0f) localChar.AddExtraStamina(extraAmount);
                     GUIManager.instance?.bar?.ChangeBar();
                 }
             }
@@ -2435,10 +2433,10 @@ namespace PeakChallengeMod.Managers
 
             if (movement != null && WaterMovementModifierField != null)
             {
-                object speed = WaterMovementModifierField.GetValue(movement);
+                object waterModifier = WaterMovementModifierField.GetValue(movement);
                 // A water movement modifier below 0.999 counts as being in water, even when
                 // inWater is zero.
-                if (speed is float f && f < 0.999f)
+                if (waterModifier is float f && f < 0.999f)
                 {
                     return true;
                 }
@@ -2521,7 +2519,7 @@ namespace PeakChallengeMod.Managers
         public static bool ItemNameContains(Component comp, params string[] keywords)
         {
             if (comp == null) return false;
-            string lowerName = comp.name ?? "";
+            string objectName = comp.name ?? "";
             string uiName = "";
             string itemName = "";
 
@@ -2544,7 +2542,7 @@ namespace PeakChallengeMod.Managers
             {
                 // Keywords match as case-insensitive substrings of the object name, the UI name or
                 // the item name.
-                if (lowerName.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                if (objectName.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0 ||
                     uiName.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0 ||
                     itemName.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
                 {

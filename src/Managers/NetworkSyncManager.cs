@@ -135,14 +135,14 @@ namespace PeakChallengeMod.Managers
             Raise(EVT_CLEAR_ALL, "", ReceiverGroup.All);
         }
 
-        public static void BroadcastTwinStamina(int targetActor, int senderActor, byte mode, float v1, float v2, float curStamina, float extraStamina, bool skipCooldown)
+        public static void BroadcastTwinStamina(int targetActor, int senderActor, byte mode, float regularAmount, float extraAmount, float curStamina, float extraStamina, bool skipCooldown)
         {
             // skipCooldown : tous les appelants passent true, aucun délai n'est appliqué ici.
             if (!PhotonNetwork.InRoom || targetActor <= 0) return;
             var msg = new TwinStaminaMessage
             {
                 TargetActor = targetActor, SenderActor = senderActor, Mode = mode,
-                V1 = v1, V2 = v2, CurStamina = curStamina, ExtraStamina = extraStamina
+                V1 = regularAmount, V2 = extraAmount, CurStamina = curStamina, ExtraStamina = extraStamina
             };
             RaiseTo(EVT_TWIN_STAMINA, JsonConvert.SerializeObject(msg), targetActor);
         }
@@ -219,30 +219,30 @@ namespace PeakChallengeMod.Managers
                         break;
                     case EVT_TWIN_STAMINA:
                     {
-                        var m = JsonConvert.DeserializeObject<TwinStaminaMessage>(json ?? "");
-                        if (m == null) return;
-                        ActiveChallengeTracker.ReceiveTwinStamina(m.SenderActor, m.Mode, m.V1, m.V2, m.CurStamina, m.ExtraStamina);
+                        var msg = JsonConvert.DeserializeObject<TwinStaminaMessage>(json ?? "");
+                        if (msg == null) return;
+                        ActiveChallengeTracker.ReceiveTwinStamina(msg.SenderActor, msg.Mode, msg.V1, msg.V2, msg.CurStamina, msg.ExtraStamina);
                         break;
                     }
                     case EVT_TWIN_STATUS:
                     {
-                        var m = JsonConvert.DeserializeObject<TwinStatusMessage>(json ?? "");
-                        if (m == null) return;
-                        ActiveChallengeTracker.ReceiveTwinStatus(m.SenderActor, m.StatusType, m.Amount);
+                        var msg = JsonConvert.DeserializeObject<TwinStatusMessage>(json ?? "");
+                        if (msg == null) return;
+                        ActiveChallengeTracker.ReceiveTwinStatus(msg.SenderActor, msg.StatusType, msg.Amount);
                         break;
                     }
                     case EVT_LUGGAGE_OPENED:
                     {
-                        var m = JsonConvert.DeserializeObject<LuggageOpenedMessage>(json ?? "");
-                        if (m == null) return;
-                        ActiveChallengeTracker.RecordLuggageOpener(m.ViewId, m.InstanceId, m.ActorNumber);
+                        var msg = JsonConvert.DeserializeObject<LuggageOpenedMessage>(json ?? "");
+                        if (msg == null) return;
+                        ActiveChallengeTracker.RecordLuggageOpener(msg.ViewId, msg.InstanceId, msg.ActorNumber);
                         break;
                     }
                     case EVT_SCOUTMASTER_SUMMONED:
                     {
-                        var m = JsonConvert.DeserializeObject<ScoutmasterMessage>(json ?? "");
-                        if (m == null) return;
-                        ActiveChallengeTracker.MarkScoutmasterSummoned(m.ActorNumber);
+                        var msg = JsonConvert.DeserializeObject<ScoutmasterMessage>(json ?? "");
+                        if (msg == null) return;
+                        ActiveChallengeTracker.MarkScoutmasterSummoned(msg.ActorNumber);
                         break;
                     }
                 }
