@@ -52,12 +52,6 @@ namespace BepInEx.Logging
     }
 }
 
-namespace BepInEx.Configuration
-{
-    // Only here so that `using BepInEx.Configuration;` compiles; nothing calls it.
-    internal class ConfigFile { }
-}
-
 namespace BepInEx.Bootstrap
 {
     public static class Chainloader

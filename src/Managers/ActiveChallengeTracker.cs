@@ -6,9 +6,6 @@ using HarmonyLib;
 using UnityEngine;
 using Zorro.Core;
 using PeakChallengeMod.Models;
-using PeakChallengeMod.Patches;
-
-using System.Runtime.CompilerServices;
 
 namespace PeakChallengeMod.Managers
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PeakChallengeMod.Models;
 using Photon.Pun;
-using Photon.Realtime;
-using UnityEngine;
 
 namespace PeakChallengeMod.Managers
 {

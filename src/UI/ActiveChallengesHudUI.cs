@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using PeakChallengeMod.Managers;
-using PeakChallengeMod.Models;
 
 namespace PeakChallengeMod.UI
 {

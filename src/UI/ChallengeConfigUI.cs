@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using PeakChallengeMod.Models;

@@ -1,5 +1,3 @@
-using BepInEx;
-using HarmonyLib;
 using PeakChallengeMod.Managers;
 using PeakChallengeMod.Models;
 using System;
