@@ -154,11 +154,11 @@ namespace PeakChallengeMod.Patches
                     vol.enabled = true;
                     if (VolumeWeightField != null)
                     {
-                        float current = (float)VolumeWeightField.GetValue(vol);
+                        float currentWeight = (float)VolumeWeightField.GetValue(vol);
                         // Mathf.Max only ever raises the weight, so a stronger vanilla fall effect
                         // is kept. At intensity 1 the floor is 0.9 here and 0.45 for the pass-out
                         // volume.
-                        VolumeWeightField.SetValue(vol, Mathf.Max(current, intensity * 0.9f));
+                        VolumeWeightField.SetValue(vol, Mathf.Max(currentWeight, intensity * 0.9f));
                     }
                 }
             }
@@ -176,8 +176,8 @@ namespace PeakChallengeMod.Patches
                     vol.enabled = true;
                     if (VolumeWeightField != null)
                     {
-                        float current = (float)VolumeWeightField.GetValue(vol);
-                        VolumeWeightField.SetValue(vol, Mathf.Max(current, intensity * 0.45f));
+                        float currentWeight = (float)VolumeWeightField.GetValue(vol);
+                        VolumeWeightField.SetValue(vol, Mathf.Max(currentWeight, intensity * 0.45f));
                     }
                 }
             }
@@ -368,7 +368,7 @@ namespace PeakChallengeMod.Patches
             bool emoting = CharacterAnimationsEmotingField != null && CharacterAnimationsSinceEmoteStartField != null && CharacterAnimationsEmotingField.GetValue(__instance) is bool isEmoting && isEmoting;
             // While a local dance is running under Macarena, sinceEmoteStart is held at 0.5 so the
             // timer cannot go past that point.
-            if (emoting && CharacterAnimationsSinceEmoteStartField.GetValue(__instance) is float since && since > 0.5f)
+            if (emoting && CharacterAnimationsSinceEmoteStartField.GetValue(__instance) is float sinceEmoteStart && sinceEmoteStart > 0.5f)
             {
                 CharacterAnimationsSinceEmoteStartField.SetValue(__instance, 0.5f);
             }
@@ -397,10 +397,10 @@ namespace PeakChallengeMod.Patches
                     return true;
                 }
 
-                AnimatorStateInfo current = animator.GetCurrentAnimatorStateInfo(0);
+                AnimatorStateInfo currentState = animator.GetCurrentAnimatorStateInfo(0);
                 // If the same looping dance is already playing, the emote is restarted in place
                 // instead of removed. Returning false skips the vanilla removal.
-                if (current.IsName(emoteName) && current.loop)
+                if (currentState.IsName(emoteName) && currentState.loop)
                 {
                     if (CharacterAnimationsAnEmoteField.GetValue(__instance) is int animHash)
                     {
@@ -507,9 +507,9 @@ namespace PeakChallengeMod.Patches
             {
                 __state = __instance.itemSlots;
                 int newLength = __state.Length - 1;
-                ItemSlot[] temp = new ItemSlot[newLength];
-                Array.Copy(__state, temp, newLength);
-                __instance.itemSlots = temp;
+                ItemSlot[] shortenedSlots = new ItemSlot[newLength];
+                Array.Copy(__state, shortenedSlots, newLength);
+                __instance.itemSlots = shortenedSlots;
             }
         }
 
@@ -538,9 +538,9 @@ namespace PeakChallengeMod.Patches
             {
                 __state = __instance.itemSlots;
                 int newLength = __state.Length - 1;
-                ItemSlot[] temp = new ItemSlot[newLength];
-                Array.Copy(__state, temp, newLength);
-                __instance.itemSlots = temp;
+                ItemSlot[] shortenedSlots = new ItemSlot[newLength];
+                Array.Copy(__state, shortenedSlots, newLength);
+                __instance.itemSlots = shortenedSlots;
             }
         }
 
@@ -822,21 +822,21 @@ namespace PeakChallengeMod.Patches
 
         // --- PURISTE : INTERDICTION DES ACROCHES, CORDES, PÉTALES ---
 
-        private static bool IsVineLikeName(string text)
+        private static bool IsVineLikeName(string name)
         {
-            if (string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(name))
             {
                 return false;
             }
 
             // Matching is by case-insensitive substring, so any name that merely contains "plant"
             // or "bean" also counts as a vine.
-            return text.IndexOf("vine", StringComparison.OrdinalIgnoreCase) >= 0
-                || text.IndexOf("liane", StringComparison.OrdinalIgnoreCase) >= 0
-                || text.IndexOf("ivy", StringComparison.OrdinalIgnoreCase) >= 0
-                || text.IndexOf("bean", StringComparison.OrdinalIgnoreCase) >= 0
-                || text.IndexOf("tendril", StringComparison.OrdinalIgnoreCase) >= 0
-                || text.IndexOf("plant", StringComparison.OrdinalIgnoreCase) >= 0;
+            return name.IndexOf("vine", StringComparison.OrdinalIgnoreCase) >= 0
+                || name.IndexOf("liane", StringComparison.OrdinalIgnoreCase) >= 0
+                || name.IndexOf("ivy", StringComparison.OrdinalIgnoreCase) >= 0
+                || name.IndexOf("bean", StringComparison.OrdinalIgnoreCase) >= 0
+                || name.IndexOf("tendril", StringComparison.OrdinalIgnoreCase) >= 0
+                || name.IndexOf("plant", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static readonly FieldInfo RopeAttachedToAnchorField = AccessTools.Field(typeof(Rope), "attachedToAnchor");
@@ -890,7 +890,6 @@ namespace PeakChallengeMod.Patches
                 return false;
             }
 
-            // Nom sans « rope »/« corde », sans spool ni antigravité : ce n'est pas une corde.
             RopeSpool spool = RopeSpoolField?.GetValue(rope) as RopeSpool;
             // A segment whose display name mentions neither "rope" nor "corde", with no spool and
             // no antigravity, is treated as not a rope. Anything that reaches the end of these
@@ -1601,7 +1600,7 @@ namespace PeakChallengeMod.Patches
             }
         }
 
-        // --- ADORATEUR DU SCOUTMASTER : CHOISIR LE DERNIER LOOT SANS TIRAGE ---
+        // --- ADORATEUR DU SCOUTMASTER : BUGLE BOOSTÉ DANS LES BAGAGES ---
         [HarmonyPatch(typeof(Luggage), "Interact_CastFinished")]
         [HarmonyPrefix]
         public static void Luggage_Interact_CastFinished_Prefix(Luggage __instance, Character interactor)
@@ -1640,7 +1639,7 @@ namespace PeakChallengeMod.Patches
         }
 
         private static int _boostScoutmasterBugleDepth = 0;
-        private static SpawnPool _currentLootSpawnPool = default(SpawnPool);
+        private static SpawnPool _currentLootSpawnPool;
         private static int _cachedScoutmasterBugleItemId = -1;
 
         private static bool TryGetScoutmasterBugleItemId(Dictionary<ushort, int> poolDict, out ushort bugleItemId)
@@ -1686,8 +1685,8 @@ namespace PeakChallengeMod.Patches
             {
                 // The opener is read and consumed here, so one opening boosts at most one
                 // SpawnItems call.
-                int opener = ActiveChallengeTracker.ConsumeLuggageOpener(luggage);
-                if (opener > 0 && ActiveChallengeTracker.ShouldBoostScoutmasterBugleForActor(opener))
+                int openerActorNumber = ActiveChallengeTracker.ConsumeLuggageOpener(luggage);
+                if (openerActorNumber > 0 && ActiveChallengeTracker.ShouldBoostScoutmasterBugleForActor(openerActorNumber))
                 {
                     _boostScoutmasterBugleDepth++;
                     __state = true;
@@ -1774,8 +1773,8 @@ namespace PeakChallengeMod.Patches
             int targetBugleWeight = Mathf.Max(currentBugleWeight, Mathf.RoundToInt(otherValidWeight * (SCOUTMASTER_BUGLE_BOOST_TARGET_CHANCE / (1f - SCOUTMASTER_BUGLE_BOOST_TARGET_CHANCE))));
             __0[bugleItemId] = targetBugleWeight;
 
-            float chance = ((float)targetBugleWeight * 100f) / (float)(otherValidWeight + targetBugleWeight);
-            Plugin.Log.LogInfo($"[Adorateur du Scout Master] Boost Scoutmaster's Bugle ({_currentLootSpawnPool}) : poids {currentBugleWeight} -> {targetBugleWeight} (~{chance:0.00}%).");
+            float chancePercent = targetBugleWeight * 100f / (otherValidWeight + targetBugleWeight);
+            Plugin.Log.LogInfo($"[Adorateur du Scout Master] Boost Scoutmaster's Bugle ({_currentLootSpawnPool}) : poids {currentBugleWeight} -> {targetBugleWeight} (~{chancePercent:0.00}%).");
         }
 
         [HarmonyPatch(typeof(FrogTongue), "RPCA_FrogAction")]
