@@ -33,11 +33,11 @@ namespace PeakChallengeMod
 
             // 3. Init Harmony Patches
             _harmony = new Harmony(PluginGuid);
-            // The compatibility step gets the same Harmony instance, so its patches are applied
-            // under this plugin's ID.
             _harmony.PatchAll();
 
             // 4. Sakura Sanctuary compatibility
+            // The compatibility step gets the same Harmony instance, so its patches are applied
+            // under this plugin's ID.
             SakuraSanctuaryCompat.Initialize(_harmony);
 
             // 5. Setup Runner UI GameObject

@@ -6,15 +6,12 @@ namespace PeakChallengeMod.Managers
     public class StatusEffectOption
     {
         public string Id { get; set; }
-        /// <summary>
-        /// The Masochiste flag below defaults to true, so an option allows Masochiste unless it is
-        /// set to false.
-        /// </summary>
         public CharacterAfflictions.STATUSTYPE StatusType { get; set; }
         public string DisplayName { get; set; }
 
         /// <summary>
         /// Si false, l'effet ne peut pas être tiré au sort/forcé pour le challenge Masochiste.
+        /// It defaults to true, so an option allows Masochiste unless it is set to false.
         /// </summary>
         public bool AllowForMasochiste { get; set; } = true;
     }

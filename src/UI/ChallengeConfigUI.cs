@@ -339,10 +339,10 @@ namespace PeakChallengeMod.UI
                 GUILayout.BeginVertical("box");
 
                 GUILayout.BeginHorizontal();
-                bool enabled = GUILayout.Toggle(def.Enabled, " <b>" + def.Name + "</b>", GUILayout.Width(195));
-                if (enabled != def.Enabled)
+                bool isEnabled = GUILayout.Toggle(def.Enabled, " <b>" + def.Name + "</b>", GUILayout.Width(195));
+                if (isEnabled != def.Enabled)
                 {
-                    def.Enabled = enabled;
+                    def.Enabled = isEnabled;
                     ChallengeCatalog.SaveConfig();
                 }
 
@@ -374,8 +374,8 @@ namespace PeakChallengeMod.UI
 
                 if (def.IsBaseOrCustomRP)
                 {
-                    string targReq = def.RequiresTargetPlayer ? "Cible : OUI" : "Cible : NON";
-                    if (GUILayout.Button(targReq, GUILayout.Width(125)))
+                    string targetLabel = def.RequiresTargetPlayer ? "Cible : OUI" : "Cible : NON";
+                    if (GUILayout.Button(targetLabel, GUILayout.Width(125)))
                     {
                         def.RequiresTargetPlayer = !def.RequiresTargetPlayer;
                         ChallengeCatalog.SaveConfig();
@@ -658,7 +658,7 @@ namespace PeakChallengeMod.UI
                         for (int col = 0; col < cols && i + col < total; col++)
                         {
                             int idx = i + col;
-                            string effId = idx < effects.Count ? effects[idx].Id : "Random";
+                            string effId = idx < effects.Count ? effects[idx].Id : CursedItemAndEffectHelper.RANDOM_EFFECT_ID;
                             string effName = idx < effects.Count ? effects[idx].DisplayName : "🎲 Aléatoire (Tiré au sort)";
 
                             // The stored effect is compared case-insensitively, so "random" also
@@ -854,8 +854,8 @@ namespace PeakChallengeMod.UI
                     // again each frame. For example, Time.time 10.3 gives floor(164.8) = 164, and
                     // 164 % 3 players picks index 2. The name shown here is cosmetic only; the
                     // real pick was already made when the button was pressed.
-                    string flash = players[Mathf.FloorToInt(Time.time * 16.0f) % players.Count].Name;
-                    GUILayout.Label("<b><color=#FFCC00>>> La roue tourne : " + flash + "...</color></b>");
+                    string spinningName = players[Mathf.FloorToInt(Time.time * 16.0f) % players.Count].Name;
+                    GUILayout.Label("<b><color=#FFCC00>>> La roue tourne : " + spinningName + "...</color></b>");
                 }
                 else
                 {
@@ -897,20 +897,20 @@ namespace PeakChallengeMod.UI
             {
                 // Per-category counts stay in the 0–10 range, the same bounds as the global
                 // counters.
-                int val = isTemporary ? cfg.GetTemporaryForCategory(cat) : cfg.GetPermanentForCategory(cat);
-                GUILayout.Label($"{GetShortCategoryLabel(cat)}: <b>{val}</b>", GUILayout.Width(86));
+                int count = isTemporary ? cfg.GetTemporaryForCategory(cat) : cfg.GetPermanentForCategory(cat);
+                GUILayout.Label($"{GetShortCategoryLabel(cat)}: <b>{count}</b>", GUILayout.Width(86));
                 if (GUILayout.Button("-", GUILayout.Width(24)))
                 {
-                    int newVal = Mathf.Max(0, val - 1);
-                    if (isTemporary) cfg.SetTemporaryForCategory(cat, newVal);
-                    else cfg.SetPermanentForCategory(cat, newVal);
+                    int newCount = Mathf.Max(0, count - 1);
+                    if (isTemporary) cfg.SetTemporaryForCategory(cat, newCount);
+                    else cfg.SetPermanentForCategory(cat, newCount);
                     ChallengeCatalog.SaveConfig();
                 }
                 if (GUILayout.Button("+", GUILayout.Width(24)))
                 {
-                    int newVal = Mathf.Min(10, val + 1);
-                    if (isTemporary) cfg.SetTemporaryForCategory(cat, newVal);
-                    else cfg.SetPermanentForCategory(cat, newVal);
+                    int newCount = Mathf.Min(10, count + 1);
+                    if (isTemporary) cfg.SetTemporaryForCategory(cat, newCount);
+                    else cfg.SetPermanentForCategory(cat, newCount);
                     ChallengeCatalog.SaveConfig();
                 }
                 GUILayout.Space(12);
@@ -945,8 +945,8 @@ namespace PeakChallengeMod.UI
             GUILayout.FlexibleSpace();
 
             // The stored value is a fraction; 0.05 shows as 5% / sec.
-            int percentVal = Mathf.RoundToInt(cfg.CursedItemEffectPerSecond * 100f);
-            GUILayout.Label($"Intensité en main : <b>{percentVal}% / sec</b>", GUILayout.Width(185));
+            int intensityPercent = Mathf.RoundToInt(cfg.CursedItemEffectPerSecond * 100f);
+            GUILayout.Label($"Intensité en main : <b>{intensityPercent}% / sec</b>", GUILayout.Width(185));
             if (GUILayout.Button("-", GUILayout.Width(28), GUILayout.Height(24)))
             {
                 // The intensity moves in 1% steps rounded to hundredths and stays in the 1–50% per
