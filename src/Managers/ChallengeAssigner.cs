@@ -386,14 +386,14 @@ namespace PeakChallengeMod.Managers
             // Any challenge already held by this player is excluded, unique or not. A unique is
             // also excluded once anyone holds it. An empty pool or a fully used pool gives null,
             // and every caller stops its loop on null.
-            var eligilePool = pool
+            var eligiblePool = pool
                 .Where(c => !playerChosenIds.Contains(c.Id) &&
                             (!c.IsUnique || !usedUniqueIds.Contains(c.Id)))
                 .ToList();
 
-            if (eligilePool.Count == 0) return null;
+            if (eligiblePool.Count == 0) return null;
 
-            var selected = eligilePool[Rng.Next(eligilePool.Count)];
+            var selected = eligiblePool[Rng.Next(eligiblePool.Count)];
             // Both sets are updated here, and callers pass the same sets to the bonus draw in
             // CreateAssignedChallenge. This way a bonus sub-challenge can never repeat the owner's
             // picks or a unique already taken.
@@ -485,8 +485,8 @@ namespace PeakChallengeMod.Managers
         }
 
         /// <summary>
-        /// Garantit qu un duo Jumeaux est réciproque : si le joueur A a le défi des jumeaux
-        /// ciblant B, alors B doit aussi l avoir ciblant A.
+        /// Garantit qu'un duo Jumeaux est réciproque : si le joueur A a le défi des jumeaux
+        /// ciblant B, alors B doit aussi l'avoir ciblant A.
         ///
         /// Stratégie :
         /// 1. Pour chaque joueur A ayant un twin à B, vérifier que B a un twin.
@@ -518,7 +518,7 @@ namespace PeakChallengeMod.Managers
                 }
 
                 var targetActor = twinChallenge.TargetPlayerActorNumber;
-                // 0 means no target was set. A self-target only happens in solo.
+                // 0 or less means no target was set. A self-target only happens in solo.
                 if (targetActor <= 0 || targetActor == player.ActorNumber)
                 {
                     continue;
@@ -735,9 +735,9 @@ namespace PeakChallengeMod.Managers
                 // the raw config value; only this text applies the fallback. For example, 3.0
                 // formats as "3" and 2.5 as "2.5". The invariant culture keeps a dot instead of a
                 // comma.
-                var d = config.PesteDistance >= 0.5f ? config.PesteDistance : 2f;
-                var dStr = d.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
-                var dynamicDesc = $"Inflige du Poison sur la durée aux autres joueurs à moins de <color=#66FF66><b>{dStr}m</b></color> de vous, et du Poison à chaque fois qu'ils vous touchent.";
+                var distance = config.PesteDistance >= 0.5f ? config.PesteDistance : 2f;
+                var distanceText = distance.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+                var dynamicDesc = $"Inflige du Poison sur la durée aux autres joueurs à moins de <color=#66FF66><b>{distanceText}m</b></color> de vous, et du Poison à chaque fois qu'ils vous touchent.";
                 if (isBonusSubChallenge) assigned.BonusSubChallengeDescription = dynamicDesc;
                 else assigned.Description = dynamicDesc;
             }
@@ -745,9 +745,9 @@ namespace PeakChallengeMod.Managers
             {
                 // Values under 0.5 fall back to 5 m. The formatting follows the same rule as
                 // Peste.
-                var d = config.DependanceAffectiveDistance >= 0.5f ? config.DependanceAffectiveDistance : 5f;
-                var dStr = d.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
-                var dynamicDesc = $"Vous subissez du Poison sur la durée s'il n'y a aucun autre joueur à moins de <color=#FF77CC><b>{dStr}m</b></color> de vous.";
+                var distance = config.DependanceAffectiveDistance >= 0.5f ? config.DependanceAffectiveDistance : 5f;
+                var distanceText = distance.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+                var dynamicDesc = $"Vous subissez du Poison sur la durée s'il n'y a aucun autre joueur à moins de <color=#FF77CC><b>{distanceText}m</b></color> de vous.";
                 if (isBonusSubChallenge) assigned.BonusSubChallengeDescription = dynamicDesc;
                 else assigned.Description = dynamicDesc;
             }
@@ -755,8 +755,8 @@ namespace PeakChallengeMod.Managers
             {
                 // Values under 0.05 fall back to 0.50. The amount is shown as a percentage: for
                 // example, 0.3 becomes "+30%", and 0.01 becomes "+50%".
-                int drowsyVal = (int)Math.Round((config.NarcoleptiqueDrowsyAmount >= 0.05f ? config.NarcoleptiqueDrowsyAmount : 0.50f) * 100f);
-                var dynamicDesc = $"Toutes les 2 à 4 minutes, vous subissez une vague de somnolence (<color=#AA88FF><b>+{drowsyVal}% Drowsy</b></color>).";
+                int drowsyPercent = (int)Math.Round((config.NarcoleptiqueDrowsyAmount >= 0.05f ? config.NarcoleptiqueDrowsyAmount : 0.50f) * 100f);
+                var dynamicDesc = $"Toutes les 2 à 4 minutes, vous subissez une vague de somnolence (<color=#AA88FF><b>+{drowsyPercent}% Drowsy</b></color>).";
                 if (isBonusSubChallenge) assigned.BonusSubChallengeDescription = dynamicDesc;
                 else assigned.Description = dynamicDesc;
             }
@@ -765,9 +765,9 @@ namespace PeakChallengeMod.Managers
                 // The penalty is clamped to the range [0, 0.8] before being shown as a percentage.
                 // For example, 0.25 gives -25% and 1.2 gives -80%. A value of 0 or less gives the
                 // no-penalty clause.
-                int speedVal = (int)Math.Round(Math.Max(0f, Math.Min(0.8f, config.FardeauSacreSpeedPenalty)) * 100f);
-                var penaltyClause = speedVal > 0
-                    ? $"si on n'a pas de Bing Bong, malus de vitesse progressif jusqu'à <color=#FF6666><b>-{speedVal}%</b></color>"
+                int speedPenaltyPercent = (int)Math.Round(Math.Max(0f, Math.Min(0.8f, config.FardeauSacreSpeedPenalty)) * 100f);
+                var penaltyClause = speedPenaltyPercent > 0
+                    ? $"si on n'a pas de Bing Bong, malus de vitesse progressif jusqu'à <color=#FF6666><b>-{speedPenaltyPercent}%</b></color>"
                     : "sans malus de vitesse";
                 var dynamicDesc = $"Tu dois obligatoirement ramasser Bing Bong (et l'échanger contre le Bing Bong Sacré si disponible) et finir l'ascension avec lui ({penaltyClause}).";
                 if (isBonusSubChallenge) assigned.BonusSubChallengeDescription = dynamicDesc;
@@ -777,9 +777,9 @@ namespace PeakChallengeMod.Managers
             {
                 // Uses the same [0, 0.8] clamp and percentage as Fardeau Sacré. For example, 0.4
                 // gives -40%.
-                int speedVal = (int)Math.Round(Math.Max(0f, Math.Min(0.8f, config.BardeSpeedPenalty)) * 100f);
-                var penaltyClause = speedVal > 0
-                    ? $"si on n'a pas de Bugle, malus de vitesse progressif jusqu'à <color=#FF6666><b>-{speedVal}%</b></color>"
+                int speedPenaltyPercent = (int)Math.Round(Math.Max(0f, Math.Min(0.8f, config.BardeSpeedPenalty)) * 100f);
+                var penaltyClause = speedPenaltyPercent > 0
+                    ? $"si on n'a pas de Bugle, malus de vitesse progressif jusqu'à <color=#FF6666><b>-{speedPenaltyPercent}%</b></color>"
                     : "sans malus de vitesse";
                 var dynamicDesc = $"Tu dois conserver le Bugle (clairon) dans ton inventaire tout au long de la partie ({penaltyClause}).";
                 if (isBonusSubChallenge) assigned.BonusSubChallengeDescription = dynamicDesc;
@@ -788,9 +788,9 @@ namespace PeakChallengeMod.Managers
             else if (challengeId == "main_ultimate")
             {
                 // Uses the same [0, 0.8] clamp and percentage as Fardeau Sacré.
-                int speedVal = (int)Math.Round(Math.Max(0f, Math.Min(0.8f, config.UltimateSpeedPenalty)) * 100f);
-                var penaltyClause = speedVal > 0
-                    ? $"si tu n'en as pas pendant 10s, malus de vitesse progressif jusqu'à <color=#FF6666><b>-{speedVal}%</b></color>"
+                int speedPenaltyPercent = (int)Math.Round(Math.Max(0f, Math.Min(0.8f, config.UltimateSpeedPenalty)) * 100f);
+                var penaltyClause = speedPenaltyPercent > 0
+                    ? $"si tu n'en as pas pendant 10s, malus de vitesse progressif jusqu'à <color=#FF6666><b>-{speedPenaltyPercent}%</b></color>"
                     : "sans malus de vitesse";
                 var dynamicDesc = $"Doit conserver le frisbee, et faire tomber ses camarades à la moindre occasion (variante possible avec les noix de coco ; {penaltyClause}).";
                 if (isBonusSubChallenge) assigned.BonusSubChallengeDescription = dynamicDesc;

@@ -7,7 +7,7 @@ namespace PeakChallengeMod.Models;
 /// <summary>
 /// Definition of a challenge.
 /// </summary>
-[System.Serializable]
+[Serializable]
 public class ChallengeDefinition
 {
     /// <summary>
@@ -56,7 +56,7 @@ public class ChallengeDefinition
 /// <summary>
 /// A challenge assigned to a player.
 /// </summary>
-[System.Serializable]
+[Serializable]
 public class AssignedChallenge
 {
     public string ChallengeId { get; set; } = "";
@@ -70,7 +70,7 @@ public class AssignedChallenge
     /// </summary>
     public int TargetPlayerActorNumber { get; set; } = -1;
     public string TargetPlayerName { get; set; } = "";
-    /// <summary>Does this challenge come with a sub-bonus (e.g. bonus sacrificiel)?</summary>
+    /// <summary>Is this entry the sub-bonus drawn with a Sacrificiel (shown on its own in the reveal)?</summary>
     public bool IsBonusOfSacrificiel { get; set; } = false;
     /// <summary>ID of the sub-bonus, or "" if none.</summary>
     public string BonusSubChallengeId { get; set; } = "";
@@ -114,7 +114,7 @@ public class AssignedChallenge
 /// <summary>
 /// Assigned challenges for a single player (host → client sync).
 /// </summary>
-[System.Serializable]
+[Serializable]
 public class PlayerAssignedPayload
 {
     /// <summary>
@@ -129,17 +129,15 @@ public class PlayerAssignedPayload
 /// <summary>
 /// Message broadcast to sync assignments.
 /// </summary>
-[System.Serializable]
+[Serializable]
 public class NetworkSyncPayload
 {
-    /// <summary>
-    /// The tuning floats below repeat RunChallengeConfig's values and defaults. They are carried in
-    /// the payload so clients use the host's settings. Its PickpocketItemBlacklist has no
-    /// initializer and stays null unless the sender fills it.
-    /// </summary>
     public List<PlayerAssignedPayload> Players { get; set; } = new();
     /// <summary>Full player roster at time of assignment.</summary>
     public List<string> AllPlayerNames { get; set; } = new();
+    // The tuning floats below repeat RunChallengeConfig's values and defaults. They are carried in
+    // the payload so clients use the host's settings. Its PickpocketItemBlacklist has no
+    // initializer and stays null unless the sender fills it.
     /// <summary>Distance infecté↔infecteur du run.</summary>
     public float PesteDistance { get; set; } = 2f;
     /// <summary>Distance de la Dépendance Affective.</summary>
@@ -165,7 +163,7 @@ public class NetworkSyncPayload
 /// <summary>
 /// Challenge configuration of a run.
 /// </summary>
-[System.Serializable]
+[Serializable]
 public class RunChallengeConfig
 {
     // ── Number of challenges ───
@@ -188,18 +186,18 @@ public class RunChallengeConfig
     public int GetPermanentForCategory(ChallengeCategory cat)
     {
         // JSON can set the dictionary to null, so it is recreated before any lookup.
-        PermanentPerCategory ??= new System.Collections.Generic.Dictionary<string, int>();
+        PermanentPerCategory ??= new Dictionary<string, int>();
         // Keys are enum member names. Renaming a ChallengeCategory member orphans counts already
         // saved under the old name.
-        var k = cat.ToString();
-        if (PermanentPerCategory.TryGetValue(k, out var v)) return v;
+        var key = cat.ToString();
+        if (PermanentPerCategory.TryGetValue(key, out var count)) return count;
         // The fallback is 1 for Main and 0 for every other category. This matches the initializer
         // of PermanentPerCategory.
-        var def = cat == ChallengeCategory.Main ? 1 : 0;
+        var defaultCount = cat == ChallengeCategory.Main ? 1 : 0;
         // The fallback is written back into the dictionary. A read can therefore add a key, and
         // that key is saved on the next serialization.
-        PermanentPerCategory[k] = def;
-        return def;
+        PermanentPerCategory[key] = defaultCount;
+        return defaultCount;
     }
 
     /// <summary>
@@ -208,39 +206,39 @@ public class RunChallengeConfig
     /// </summary>
     public void SetPermanentForCategory(ChallengeCategory cat, int count)
     {
-        PermanentPerCategory ??= new System.Collections.Generic.Dictionary<string, int>();
+        PermanentPerCategory ??= new Dictionary<string, int>();
         // The count is stored as given, with no range check.
         PermanentPerCategory[cat.ToString()] = count;
     }
 
     public int GetTemporaryForCategory(ChallengeCategory cat)
     {
-        TemporaryPerCategory ??= new System.Collections.Generic.Dictionary<string, int>();
-        var k = cat.ToString();
-        if (TemporaryPerCategory.TryGetValue(k, out var v)) return v;
+        TemporaryPerCategory ??= new Dictionary<string, int>();
+        var key = cat.ToString();
+        if (TemporaryPerCategory.TryGetValue(key, out var count)) return count;
         // The fallback is 1 for General, Food and RP and 0 for Main. This matches the initializer
         // of TemporaryPerCategory.
-        var def = (cat == ChallengeCategory.General || cat == ChallengeCategory.Food || cat == ChallengeCategory.RP) ? 1 : 0;
+        var defaultCount = (cat == ChallengeCategory.General || cat == ChallengeCategory.Food || cat == ChallengeCategory.RP) ? 1 : 0;
         // Same write-back as the permanent lookup: reading a missing category adds it.
-        TemporaryPerCategory[k] = def;
-        return def;
+        TemporaryPerCategory[key] = defaultCount;
+        return defaultCount;
     }
 
     public void SetTemporaryForCategory(ChallengeCategory cat, int count)
     {
-        TemporaryPerCategory ??= new System.Collections.Generic.Dictionary<string, int>();
+        TemporaryPerCategory ??= new Dictionary<string, int>();
         TemporaryPerCategory[cat.ToString()] = count;
     }
 
     /// <summary>Nombre de permanents cibles par catégorie.</summary>
-    public System.Collections.Generic.Dictionary<string, int> PermanentPerCategory { get; set; } = new() { { "Main", 1 }, { "General", 0 }, { "Food", 0 }, { "RP", 0 } };
+    public Dictionary<string, int> PermanentPerCategory { get; set; } = new() { { "Main", 1 }, { "General", 0 }, { "Food", 0 }, { "RP", 0 } };
 
     /// <summary>Nombre de temporaires cibles par catégorie.</summary>
-    public System.Collections.Generic.Dictionary<string, int> TemporaryPerCategory { get; set; } = new() { { "Main", 0 }, { "General", 1 }, { "Food", 1 }, { "RP", 1 } };
+    public Dictionary<string, int> TemporaryPerCategory { get; set; } = new() { { "Main", 0 }, { "General", 1 }, { "Food", 1 }, { "RP", 1 } };
 
     // ── Blacklist et effets de cursed items ──
 
-    public System.Collections.Generic.List<string> CursedItemBlacklist { get; set; } = new()
+    public List<string> CursedItemBlacklist { get; set; } = new()
     {
         "Strange Gem", "AncientIdol", "BingBong", "Bugle", "Binoculars", "Compass", "Shell Big", "Flare",
         "Frog", "FrogLegs", "Guidebook", "Scorpion", "Torch", "Frisbee", "Pirate Compass", "ScoutsHonor",
@@ -256,10 +254,10 @@ public class RunChallengeConfig
     /// Entries are compared as plain strings, so the spelling and case must match the effect names
     /// exactly.
     /// </summary>
-    public System.Collections.Generic.List<string> CursedEffectBlacklist { get; set; } = new() { "Petrify", "Curse", "Hunger", "Injury" };
+    public List<string> CursedEffectBlacklist { get; set; } = new() { "Petrify", "Curse", "Hunger", "Injury" };
 
     /// <summary>Noms d'items bannis du pickpocket.</summary>
-    public System.Collections.Generic.List<string> PickpocketItemBlacklist { get; set; } = new()
+    public List<string> PickpocketItemBlacklist { get; set; } = new()
     {
         "Item_Coconut", "Frisbee", "BingBong", "AncientIdol", "EarlyWorm", "Frog", "Bugle",
         "Bugle_Scoutmaster Variant", "Amulet_Healing", "Amulet_InfiniteStamina", "Amulet_Clone",
@@ -292,5 +290,5 @@ public class RunChallengeConfig
     public float UltimateSpeedPenalty { get; set; } = 0.25f;
 
     /// <summary>Challenges of the run.</summary>
-    public System.Collections.Generic.List<ChallengeDefinition> Challenges { get; set; } = new();
+    public List<ChallengeDefinition> Challenges { get; set; } = new();
 }
