@@ -11,11 +11,9 @@ namespace PeakChallengeMod.Managers
     public static class CursedItemAndEffectHelper
     {
         // --- CACHE RÉFLEXION (Performances) ---
+        // AccessTools returns null for members it cannot find. Every use goes through ?., so a
+        // missing member yields an empty or false result instead of an exception.
         private static readonly PropertyInfo ItemDbInstanceProp = AccessTools.Property(typeof(ItemDatabase), "Instance");
-        /// <summary>
-        /// AccessTools returns null for members it cannot find. Every use goes through ?., so a
-        /// missing member yields an empty or false result instead of an exception.
-        /// </summary>
         private static readonly FieldInfo ItemDbObjectsField = AccessTools.Field(typeof(ItemDatabase), "Objects");
         private static readonly FieldInfo ItemDbLookupField = AccessTools.Field(typeof(ItemDatabase), "itemLookup");
         private static readonly MethodInfo ItemIsValidToSpawnMethod = AccessTools.Method(typeof(Item), "IsValidToSpawn");
@@ -319,7 +317,7 @@ namespace PeakChallengeMod.Managers
         {
             // The item count stands in as a change signature. It stays -1 when the database cannot
             // be read, which matches the initial _lastItemDbCount.
-            int lastDbSig = -1;
+            int currentItemDbCount = -1;
             try
             {
                 object dbInstance = ItemDbInstanceProp?.GetValue(null);
@@ -327,7 +325,7 @@ namespace PeakChallengeMod.Managers
                 {
                     Dictionary<ushort, Item> lookup = ItemDbLookupField?.GetValue(dbInstance) as Dictionary<ushort, Item>;
                     if (lookup != null)
-                        lastDbSig = lookup.Count;
+                        currentItemDbCount = lookup.Count;
                 }
             }
             catch { }
@@ -335,12 +333,12 @@ namespace PeakChallengeMod.Managers
             // The cache is reused only when it is non-empty, the database count is unchanged and
             // fewer than 15 s have passed. An empty result is therefore rescanned on every call.
             if (!forceRefresh && _cachedCatalogItems != null && _cachedCatalogItems.Count > 0
-                && lastDbSig == _lastItemDbCount
+                && currentItemDbCount == _lastItemDbCount
                 && Time.realtimeSinceStartup - _lastCatalogScanTime < 15f)
                 return _cachedCatalogItems;
 
             _lastCatalogScanTime = Time.realtimeSinceStartup;
-            _lastItemDbCount = lastDbSig;
+            _lastItemDbCount = currentItemDbCount;
 
             // Keys are case-insensitive, and the first item registered under a cleaned name wins;
             // later duplicates, such as clones, are dropped.
@@ -466,14 +464,14 @@ namespace PeakChallengeMod.Managers
         {
             if (item == null || blacklist == null || blacklist.Count == 0) return false;
 
-            string rawName = CleanItemKey(item.name);
+            string cleanedName = CleanItemKey(item.name);
             string transformedName = item.isSecretlyOtherItemPrefab != null ? CleanItemKey(item.isSecretlyOtherItemPrefab.name) : "";
-            string foundName = GetItemDisplayName(item);
-            string uiDataNameInDebug = item.UIData != null ? (item.UIData.itemName ?? "").Trim() : "";
+            string displayName = GetItemDisplayName(item);
+            string uiDataName = item.UIData != null ? (item.UIData.itemName ?? "").Trim() : "";
 
             FoodItemHelper.TryGetMinecraftFoodInfo(item,
                 out string foodName,
-                out int staminaRestored);
+                out _);
 
             for (int i = 0; i < blacklist.Count; i++)
             {
@@ -482,10 +480,10 @@ namespace PeakChallengeMod.Managers
                 string blacklisted = blacklist[i]?.Trim();
                 if (string.IsNullOrEmpty(blacklisted)) continue;
 
-                if ((!string.IsNullOrEmpty(rawName) && blacklisted.Equals(rawName, StringComparison.OrdinalIgnoreCase)) ||
+                if ((!string.IsNullOrEmpty(cleanedName) && blacklisted.Equals(cleanedName, StringComparison.OrdinalIgnoreCase)) ||
                     (!string.IsNullOrEmpty(transformedName) && blacklisted.Equals(transformedName, StringComparison.OrdinalIgnoreCase)) ||
-                    (!string.IsNullOrEmpty(foundName) && blacklisted.Equals(foundName, StringComparison.OrdinalIgnoreCase)) ||
-                    (!string.IsNullOrEmpty(uiDataNameInDebug) && blacklisted.Equals(uiDataNameInDebug, StringComparison.OrdinalIgnoreCase)) ||
+                    (!string.IsNullOrEmpty(displayName) && blacklisted.Equals(displayName, StringComparison.OrdinalIgnoreCase)) ||
+                    (!string.IsNullOrEmpty(uiDataName) && blacklisted.Equals(uiDataName, StringComparison.OrdinalIgnoreCase)) ||
                     (!string.IsNullOrEmpty(foodName) && (blacklisted.Equals(foodName, StringComparison.OrdinalIgnoreCase) || blacklisted.Equals("MCFood_" + foodName, StringComparison.OrdinalIgnoreCase))))
                 {
                     return true;
@@ -581,12 +579,12 @@ namespace PeakChallengeMod.Managers
                     {
                         // Le jeu va accélérer l'effet via le multiplicateur d'Ascension.
                         // On divise d'avance pour obtenir l'impact exact voulu !
-                        float multi = Ascents.etcDamageMultiplier;
+                        float damageMultiplier = Ascents.etcDamageMultiplier;
                         // A multiplier at or below 0.001 leaves the amount unscaled, so the
                         // division cannot blow it up or divide by zero.
-                        if (multi > 0.001f) 
+                        if (damageMultiplier > 0.001f)
                         {
-                            adjustedAmount = amount / multi; 
+                            adjustedAmount = amount / damageMultiplier;
                         }
                     }
                 }
