@@ -131,25 +131,25 @@ namespace PeakChallengeMod.UI
             }
 
             // --- Item Cost Alerts & Malus ---
-            float tailMalusY = Screen.height - 150f;
+            float alertY = Screen.height - 150f;
             float maxItemMalus = Mathf.Max(ActiveChallengeTracker.MissingBingBongPenalty, Mathf.Max(ActiveChallengeTracker.MissingBuglePenalty, ActiveChallengeTracker.MissingUltimatePenalty));
             // Penalties are fractions: 0.25 shows "-25%". Values at or below 0.01 show no alert.
             if (maxItemMalus > 0.01f)
             {
-                Rect malusRect = new Rect((Screen.width - 720f) * 0.5f, tailMalusY, 720f, 51f);
+                Rect malusRect = new Rect((Screen.width - 720f) * 0.5f, alertY, 720f, 51f);
                 GUI.DrawTexture(malusRect, _hudBgTex);
-                string malusMissingMsg;
+                string missingItemLabel;
                 // Only the largest penalty is named. Ties go to Bing Bong first, then Bugle, then
                 // the ultimate item.
                 if (ActiveChallengeTracker.MissingBingBongPenalty >= ActiveChallengeTracker.MissingBuglePenalty && ActiveChallengeTracker.MissingBingBongPenalty >= ActiveChallengeTracker.MissingUltimatePenalty)
-                    malusMissingMsg = "BING BONG MANQUANT";
+                    missingItemLabel = "BING BONG MANQUANT";
                 else if (ActiveChallengeTracker.MissingBuglePenalty >= ActiveChallengeTracker.MissingUltimatePenalty)
-                    malusMissingMsg = "CLAIRON (BUGLE) MANQUANT";
+                    missingItemLabel = "CLAIRON (BUGLE) MANQUANT";
                 else
-                    malusMissingMsg = "FRISBEE / NOIX DE COCO MANQUANT";
+                    missingItemLabel = "FRISBEE / NOIX DE COCO MANQUANT";
                 int malusPct = Mathf.RoundToInt(maxItemMalus * 100);
-                GUI.Label(malusRect, $"<color=#FF5555>[!] {malusMissingMsg} — Malus Vitesse : -{malusPct}%</color>", _alertStyle);
-                tailMalusY -= 60f;
+                GUI.Label(malusRect, $"<color=#FF5555>[!] {missingItemLabel} — Malus Vitesse : -{malusPct}%</color>", _alertStyle);
+                alertY -= 60f;
             }
 
             // --- Cursed Item Held Alert ---
@@ -160,11 +160,11 @@ namespace PeakChallengeMod.UI
                 GUI.color = new Color(1f, 1f, 1f, pulse);
                 float boxW = 680f;
                 float cursedX = (Screen.width - boxW) * 0.5f;
-                Rect cursedRect = new Rect(cursedX, tailMalusY, boxW, 51f);
+                Rect cursedRect = new Rect(cursedX, alertY, boxW, 51f);
                 GUI.DrawTexture(cursedRect, _hudBgTex);
                 GUI.Label(cursedRect, $"<color=#FF4444>[!] OBJET MAUDIT EN MAIN ({ActiveChallengeTracker.ActiveCursedItemName}) — +{ActiveChallengeTracker.ActiveCursedEffectName} !</color>", _alertStyle);
                 GUI.color = oldCursedColor;
-                tailMalusY -= 60f;
+                alertY -= 60f;
             }
 
             // --- Passive Poison Malus Alert ---
@@ -175,14 +175,14 @@ namespace PeakChallengeMod.UI
                 GUI.color = new Color(1f, 1f, 1f, pulse);
                 float boxW = 740f;
                 float pesteX = (Screen.width - boxW) * 0.5f;
-                Rect pesteRect = new Rect(pesteX, tailMalusY, boxW, 51f);
+                Rect pesteRect = new Rect(pesteX, alertY, boxW, 51f);
                 GUI.DrawTexture(pesteRect, _hudBgTex);
                 // InvariantCulture keeps a dot as the decimal separator whatever the locale. "0.#"
                 // prints 12.5 as "12.5" and 12.0 as "12".
                 string dist = ActiveChallengeTracker.ActivePesteDistance.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
                 GUI.Label(pesteRect, $"<color=#66FF66>[!] PESTE PROCHE (moins de {dist}m) — Vous subissez du Poison !</color>", _alertStyle);
                 GUI.color = oldPesteColor;
-                tailMalusY -= 60f;
+                alertY -= 60f;
             }
 
             // --- Dependance Affective Alone Alert ---
@@ -193,12 +193,12 @@ namespace PeakChallengeMod.UI
                 GUI.color = new Color(1f, 1f, 1f, pulse);
                 float boxW = 790f;
                 float depX = (Screen.width - boxW) * 0.5f;
-                Rect depRect = new Rect(depX, tailMalusY, boxW, 51f);
+                Rect depRect = new Rect(depX, alertY, boxW, 51f);
                 GUI.DrawTexture(depRect, _hudBgTex);
                 string dist = ActiveChallengeTracker.ActiveDependanceAffectiveDistance.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
                 GUI.Label(depRect, $"<color=#FF77CC>[!] DÉPENDANCE AFFECTIVE — Rapprochez-vous d'un joueur (moins de {dist}m) !</color>", _alertStyle);
                 GUI.color = oldDepColor;
-                tailMalusY -= 60f;
+                alertY -= 60f;
             }
 
             // The list is skipped when hidden or empty, but everything above has already been

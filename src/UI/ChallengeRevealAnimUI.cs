@@ -237,20 +237,20 @@ namespace PeakChallengeMod.UI
             Color oldColor = GUI.color;
             GUI.color = new Color(1f, 1f, 1f, alpha);
 
-            float W = Screen.width;
-            float H = Screen.height;
+            float screenWidth = Screen.width;
+            float screenHeight = Screen.height;
             int count = _challengesToReveal.Count;
-            // Cards are capped at 330 px wide. Example: W=1920 and 8 cards gives (1800/8) − 16 =
+            // Cards are capped at 330 px wide. Example: a 1920 px screen and 8 cards gives (1800/8) − 16 =
             // 209 px. With 18 px gaps, the row then spans 8·209 + 7·18 = 1798 px.
-            float cardW = Mathf.Min(330f, (W - 120f) / Mathf.Max(1, count) - 16f);
+            float cardW = Mathf.Min(330f, (screenWidth - 120f) / Mathf.Max(1, count) - 16f);
             float cardH = 235f;
             float totalW = count * cardW + (count - 1) * 18f;
-            float startX = (W - totalW) * 0.5f;
-            float y = H * 0.14f;
+            float startX = (screenWidth - totalW) * 0.5f;
+            float y = screenHeight * 0.14f;
 
             // The banner is at least 560 px wide and otherwise 20 px wider than the card row on
             // each side.
-            Rect bannerRect = new Rect((W - Mathf.Max(totalW + 40f, 560f)) * 0.5f, y - 64f, Mathf.Max(totalW + 40f, 560f), 50f);
+            Rect bannerRect = new Rect((screenWidth - Mathf.Max(totalW + 40f, 560f)) * 0.5f, y - 64f, Mathf.Max(totalW + 40f, 560f), 50f);
             GUI.DrawTexture(bannerRect, _darkBgTex);
             string bannerTitle = _isCampfireRefresh ? "<color=#FF9933>--- FEU DE CAMP ALLUMÉ : NOUVEAUX MALUS TEMPORAIRES ---</color>" : "<color=#FFDD44>--- DÉBUT D'ASCENSION : ATTRIBUTION DES DÉFIS ---</color>";
             GUI.Label(bannerRect, bannerTitle, _bannerStyle);
@@ -305,8 +305,7 @@ namespace PeakChallengeMod.UI
 
                 // Until the swap, a twin card is coloured and labelled as the challenge it
                 // replaces.
-                var activeCat = isTwin && !showNewName ? ch.ReplacedChallengeCategory : ch.Category;
-                var cat = activeCat;
+                var cat = isTwin && !showNewName ? ch.ReplacedChallengeCategory : ch.Category;
                 Color catColor = GetCategoryColor(cat);
                 Color currentBorderColor = catColor;
 
@@ -347,8 +346,8 @@ namespace PeakChallengeMod.UI
 
                     // Names cycle at 18 per second. The i·3 offset keeps neighbouring cards from
                     // showing the same name.
-                    int rIdx = Mathf.FloorToInt(_animTime * 18f + i * 3) % pool.Count;
-                    string rollingName = pool[rIdx];
+                    int rollingNameIndex = Mathf.FloorToInt(_animTime * 18f + i * 3) % pool.Count;
+                    string rollingName = pool[rollingNameIndex];
                     Rect innerRect = new Rect(cardRect.x + 12, cardRect.y + 55, cardRect.width - 24, 60);
                     string prefix = ch.IsBonusOfSacrificiel ? "Malus : " : ">> ";
                     GUI.Label(innerRect, $"<color=#AAAAAA>{prefix}{rollingName}...</color>", _cardTitleStyle);
@@ -362,7 +361,7 @@ namespace PeakChallengeMod.UI
                     {
                         Rect wheelRect = new Rect(cardRect.x + 10, cardRect.y + cardRect.height - 46, cardRect.width - 20, 36);
                         GUI.DrawTexture(wheelRect, _darkBgTex);
-                        GUI.Label(wheelRect, $"<color=#FF66CC>>> JUMELAGE EN COURS...</color>", _wheelStyle);
+                        GUI.Label(wheelRect, "<color=#FF66CC>>> JUMELAGE EN COURS...</color>", _wheelStyle);
                     }
                 }
                 else if (isTwin && showNewName)
@@ -401,8 +400,8 @@ namespace PeakChallengeMod.UI
                         {
                             // Cycles player names at 15 per second. It relies on _playerNamesPool
                             // never being empty.
-                            int wIdx = Mathf.FloorToInt(_animTime * 15f + i) % _playerNamesPool.Count;
-                            string rollingPlayer = _playerNamesPool[wIdx];
+                            int wheelNameIndex = Mathf.FloorToInt(_animTime * 15f + i) % _playerNamesPool.Count;
+                            string rollingPlayer = _playerNamesPool[wheelNameIndex];
                             string label = ch.ChallengeId == "gen_jumeau_a_vie" ? "Roue Jumeau" : "Roue Cible";
                             GUI.Label(wheelRect, $"<color=#FFCC00>>> {label} : {rollingPlayer}...</color>", _wheelStyle);
                         }
