@@ -240,8 +240,8 @@ namespace PeakChallengeMod.UI
             float screenWidth = Screen.width;
             float screenHeight = Screen.height;
             int count = _challengesToReveal.Count;
-            // Cards are capped at 330 px wide. Example: a 1920 px screen and 8 cards gives (1800/8) − 16 =
-            // 209 px. With 18 px gaps, the row then spans 8·209 + 7·18 = 1798 px.
+            // Cards are capped at 330 px wide. Example: a 1920 px screen and 8 cards give
+            // (1800/8) − 16 = 209 px. With 18 px gaps, the row then spans 8·209 + 7·18 = 1798 px.
             float cardW = Mathf.Min(330f, (screenWidth - 120f) / Mathf.Max(1, count) - 16f);
             float cardH = 235f;
             float totalW = count * cardW + (count - 1) * 18f;
