@@ -220,7 +220,7 @@ namespace PeakChallengeMod.Managers
         public static bool IsApplyingTwinStatus { get; private set; } = false;
 
         // Cooldowns et accumulateurs réseau Jumeaux à Vie
-        private static float _lastTwinStaminaUseTime = -10f;
+        private static float _lastTwinDrainReceivedTime = -10f;
         private static float _pendingTwinRegularDrain = 0f;
         private static float _pendingTwinExtraDrain = 0f;
         private static float _pendingTwinRegularGain = 0f;
@@ -760,7 +760,7 @@ namespace PeakChallengeMod.Managers
         /// </summary>
         private static void ResetTwinSyncState()
         {
-            _lastTwinStaminaUseTime = -10f;
+            _lastTwinDrainReceivedTime = -10f;
             _pendingTwinRegularDrain = 0f;
             _pendingTwinExtraDrain = 0f;
             _pendingTwinRegularGain = 0f;
@@ -770,7 +770,7 @@ namespace PeakChallengeMod.Managers
             _pendingTwinStatusGains.Clear();
         }
 
-        /// <summary>Appelé quand un joueur quitte le campfire vers l'Airport (pour nettoyer les défis temporaires).</summary>
+        /// <summary>Appelé au lancement d'une nouvelle run (RunManager.StartRun) : le joueur repart de l'Airport.</summary>
         public static void OnNewRunStarted()
         {
             _wasInAirport = true;
@@ -1532,7 +1532,7 @@ namespace PeakChallengeMod.Managers
                 _cursedItemEffectAccumulator = 0f;
             }
 
-            // Scan peste & dépendance affective
+            // Scan peste
             IsNearPlaguePlayer = false;
             if (Character.AllCharacters != null)
             {
@@ -1757,7 +1757,7 @@ namespace PeakChallengeMod.Managers
         {
             if (!TryGetActiveTwin(out _, out _)) return false;
             // Passive regen stays blocked for 0.25 s after each drain received from the twin.
-            return Time.time - _lastTwinStaminaUseTime < 0.25f;
+            return Time.time - _lastTwinDrainReceivedTime < 0.25f;
         }
 
         /// <summary>Appelé par le patch RPC Postfix quand le JOUEUR LOCAL CONSOMME de la stamina.</summary>
@@ -1907,7 +1907,7 @@ namespace PeakChallengeMod.Managers
             {
                 if (mode == TWIN_STAM_MODE_DRAIN)
                 {
-                    _lastTwinStaminaUseTime = Time.time;
+                    _lastTwinDrainReceivedTime = Time.time;
                     localChar.data.sinceUseStamina = 0f; // reset cooldown regen vanilla
 
                     // Miroir régulier
