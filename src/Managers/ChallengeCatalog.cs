@@ -331,15 +331,14 @@ namespace PeakChallengeMod.Managers
         {
             // A new list of new instances on every call. The ids are matched by Initialize and
             // must stay stable and unique. Descriptions written here overwrite those in the file
-            // at each load.
+            // at each load. Some descriptions state the default values as text: 2 m for Peste,
+            // 5 m for Dépendance affective and +50% Drowsy for Narcoleptique. They do not follow
+            // the configured values.
             return new List<ChallengeDefinition>
             {
                 // ----- PERMANENTS — GENERAL -----
                 new ChallengeDefinition
                 {
-                    // Some descriptions state the default values as text: 2 m for Peste, 5 m for
-                    // Dépendance affective and +50% Drowsy for Narcoleptique. They do not follow
-                    // the configured values.
                     Id = "main_fardeau_sacre", Name = "Fardeau sacré",
                     Description = "Tu dois obligatoirement ramasser Bing Bong (et l'échanger contre le Bing Bong Sacré si disponible) et finir l'ascension avec lui.",
                     Category = ChallengeCategory.Main, Enabled = true,
