@@ -346,7 +346,7 @@ namespace PeakChallengeMod.UI
             GUI.DrawTexture(new Rect(boxX, titleY, boxWidth, totalContentHeight + 6f), _hudBgTex);
             GUI.Label(new Rect(boxX + 15f, titleY + 10f, contentWidth, titleHeight), titleContent, _boxTitleStyle);
 
-            // The first entry starts 20px below the top of the title row.
+            // The first entry starts titleHeight + 20px below the top of the box, 10px under the title label.
             float cursorY = titleY + 14f + titleHeight + 6f;
             foreach (var item in activeItems)
             {
